@@ -360,7 +360,7 @@ namespace FenmeLia
                 {
                     string id = Protocol.StripSeparators(ids[i].Trim());
                     RegisteredHost h;
-                    if (_hosts.TryGetValue(id, out h) && h.Alive) online.Add(id);
+                    if (_hosts.TryGetValue(id, out h) && h.Alive) online.Add(string.IsNullOrEmpty(h.Version) ? id : id + ":" + h.Version);
                 }
             }
             object wl = new object();
