@@ -519,7 +519,6 @@ namespace FenmeLia
                     Bitmap bmp = new Bitmap(src.Width, src.Height, PixelFormat.Format32bppPArgb);
                     using (Graphics g = Graphics.FromImage(bmp))
                     {
-                        g.CompositingMode = CompositingMode.SourceCopy;
                         g.DrawImage(src, new Rectangle(0, 0, src.Width, src.Height));
                     }
                     return bmp;
@@ -946,9 +945,10 @@ namespace FenmeLia
                 }
                 SetImage(resized);
             }
+            // The patch is opaque, so the default SourceOver gives the same result; SourceCopy is
+            // avoided because libgdiplus (Mono) clears the pixels outside the drawn rectangle with it.
             using (Graphics g = Graphics.FromImage(_image))
             {
-                g.CompositingMode = CompositingMode.SourceCopy;
                 g.DrawImage(patch, new Rectangle(x, y, w, h));
             }
             Invalidate();

@@ -66,6 +66,52 @@ namespace FenmeLia.Tests
             OnUi<object>(delegate { work(); return null; });
         }
 
+        /// <summary>A private field of a window (its text boxes and lists), as a person would find them on screen.</summary>
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        public static T Find<T>(Control root, Func<T, bool> match) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                T hit = c as T;
+                if (hit != null && match(hit)) return hit;
+                hit = Find(c, match);
+                if (hit != null) return hit;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Runs a click on the UI thread while a timer answers each message box it opens with the
+        /// given button; returns how many boxes were answered.
+        /// </summary>
+        public static int ClickAnswering(Button button, DialogResult answer)
+        {
+            return OnUi(delegate
+            {
+                int answered = 0;
+                System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms)
+                    {
+                        if (f.GetType().Name.IndexOf("MessageBox", StringComparison.Ordinal) < 0) continue;
+                        Button b = Find<Button>(f, delegate (Button x) { return x.DialogResult == answer || x.Text == answer.ToString(); });
+                        if (b != null) b.PerformClick(); else f.Close();
+                        answered++;
+                        break;
+                    }
+                };
+                timer.Start();
+                button.PerformClick();
+                timer.Dispose();
+                return answered;
+            });
+        }
+
         private static void EnsureUiThread()
         {
             lock (UiLock)
