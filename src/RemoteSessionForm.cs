@@ -82,17 +82,33 @@ namespace FenmeLia
         private void CloseSession(SessionTab tab)
         {
             if (!_sessions.Contains(tab)) return;
+            // The last tab closes the window, whose closing shuts every session down. (Removing the
+            // last page while it holds the focus also throws inside Mono's TabControl.)
+            if (_sessions.Count == 1 && !_closingAll)
+            {
+                Close();
+                return;
+            }
             _sessions.Remove(tab);
             tab.Shutdown();
+            if (_closingAll) return;   // the pages go with the window
+            // Another tab is selected and focused first: Mono's TabControl throws when the removed
+            // page is selected and holds the focus.
+            if (_tabs.SelectedTab == tab.Page)
+            {
+                SessionTab next = _sessions[Math.Max(0, Math.Min(_tabs.TabPages.IndexOf(tab.Page), _sessions.Count - 1))];
+                _tabs.SelectedTab = next.Page;
+                next.FocusView();
+            }
             _tabs.TabPages.Remove(tab.Page);
             tab.Page.Dispose();
-            if (_sessions.Count == 0 && !_closingAll) Close();
         }
 
         // Local clipboard text goes to the selected session when it changes while this window is active.
         private void OnClipboardTick(object sender, EventArgs e)
         {
-            if (Form.ActiveForm != this || _tabs.SelectedTab == null) return;
+            // ContainsFocus also covers X11 without a window manager, where Mono has no ActiveForm.
+            if ((Form.ActiveForm != this && !ContainsFocus) || _tabs.SelectedTab == null) return;
             SessionTab tab = _tabs.SelectedTab.Tag as SessionTab;
             if (tab == null || !tab.Client.IsConnected) return;
             string text;
@@ -446,6 +462,11 @@ namespace FenmeLia
                 }
                 _client.Dispose();
                 _view.ClearImage();
+            }
+
+            public void FocusView()
+            {
+                _view.Focus();
             }
 
             private void SendQualityPreset()

@@ -14,10 +14,12 @@ namespace FenmeLia.Tests
     {
         private static readonly object UiLock = new object();
         private static Form _uiMarshal;
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "fenmelia-tests-" + Guid.NewGuid().ToString("N"));
 
         static TestEnv()
         {
             UseNewSettingsFolder();
+            AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(Root, true); } catch { } };
         }
 
         /// <summary>Points Mono's ApplicationData at a new empty folder, so a new ClientStore starts fresh.</summary>
@@ -30,7 +32,7 @@ namespace FenmeLia.Tests
 
         public static string NewTempDir()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "fenmelia-test-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }
