@@ -152,5 +152,29 @@ namespace FenmeLia.Tests
                 Assert.Contains(Protocol.AppVersion, info);
             }
         }
+        [Fact]
+        public void ClipboardTravelsBothWaysWithoutEchoAndUpdatesMustBeExecutables()
+        {
+            using (HostServer host = StartHost("acesso1", TestEnv.NewTempDir()))
+            using (RemoteClient client = Connect(host, "acesso1", "SCREEN"))
+            {
+                List<string> clips = new List<string>();
+                string update = null;
+                client.OnClipboardReceived += delegate (string text) { lock (clips) clips.Add(text); };
+                client.OnRemoteSelfUpdateResult += delegate (bool ok, string text) { update = ok + "|" + text; };
+
+                client.SendClipboard("do técnico");
+                Assert.True(TestEnv.WaitUntil(delegate { return TestEnv.OnUi(delegate { return Clipboard.GetText(); }) == "do técnico"; }), "host clipboard: " + TestEnv.OnUi(delegate { return Clipboard.GetText(); }));
+                // The host's first clipboard poll of a session (once a second) only notes what is there.
+                Thread.Sleep(1500);
+                TestEnv.OnUi(delegate { Clipboard.SetText("do cliente"); });
+                Assert.True(TestEnv.WaitUntil(delegate { lock (clips) return clips.Contains("do cliente"); }), "received: " + string.Join(";", clips));
+                lock (clips) Assert.DoesNotContain("do técnico", clips);
+
+                client.SendRemoteSelfUpdate(new byte[] { 1, 2, 3 });
+                Assert.True(TestEnv.WaitUntil(delegate { return update != null; }));
+                Assert.StartsWith("False|", update);
+            }
+        }
     }
 }
