@@ -50,5 +50,28 @@ namespace FenmeLia.Tests
             Assert.Equal("Padaria", client.Name);
             TestEnv.OnUi(delegate { dialog.Close(); });
         }
+        [Fact]
+        public void FileTransferWindowListsTheSharedFolderAndDownloadsIntoTheLocalOne()
+        {
+            string shared = TestEnv.NewTempDir();
+            string local = TestEnv.NewTempDir();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(shared, "nota.txt"), "do cliente");
+            using (HostServer host = HostServerTests.StartHost("acesso1", shared))
+            {
+                RemoteClient client = HostServerTests.Connect(host, "acesso1", "FILES");
+                FileTransferForm form = TestEnv.OnUi(delegate { FileTransferForm f = new FileTransferForm(client, true, local, "Cliente"); f.Show(); return f; });
+                ListView list = TestEnv.Field<ListView>(form, "_lvRemoteFiles");
+                Assert.True(TestEnv.WaitUntil(delegate { return TestEnv.OnUi(delegate { return list.Items.Count == 1; }); }));
+                TestEnv.OnUi(delegate
+                {
+                    list.Items[0].Selected = true;
+                    TestEnv.Field<Button>(form, "_btnDownload").PerformClick();
+                });
+                string saved = System.IO.Path.Combine(local, "nota.txt");
+                Assert.True(TestEnv.WaitUntil(delegate { return System.IO.File.Exists(saved) && System.IO.File.ReadAllText(saved) == "do cliente"; }));
+                TestEnv.OnUi(delegate { form.Close(); });
+                Assert.True(TestEnv.WaitUntil(delegate { return host.ActiveSessionCount == 0; }));
+            }
+        }
     }
 }
