@@ -25,16 +25,7 @@ namespace FenmeLia
 
         private void InitializeUi(bool isNew)
         {
-            Text = isNew ? "Novo Cliente" : "Editar Cliente";
-            ClientSize = new Size(400, 348);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            BackColor = UiTheme.BgDeep;
-            ForeColor = UiTheme.TextPrimary;
-            Font = new Font("Segoe UI", 9.5f, FontStyle.Regular);
+            UiTheme.ApplyDialogLook(this, isNew ? "Novo Cliente" : "Editar Cliente", new Size(400, 348));
 
             Label lblTitle = new Label();
             lblTitle.Text = isNew ? "Novo Cliente" : "Editar Cliente";

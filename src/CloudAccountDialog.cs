@@ -40,30 +40,9 @@ namespace FenmeLia
 
         private void InitializeUi()
         {
-            Text = "☁ Conta & Nuvem";
-            ClientSize = new Size(520, 440);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            BackColor = UiTheme.BgDeep;
-            ForeColor = UiTheme.TextPrimary;
-            Font = new Font("Segoe UI", 9.5f, FontStyle.Regular);
+            UiTheme.ApplyDialogLook(this, "☁ Conta & Nuvem", new Size(520, 440));
 
-            GradientHeaderPanel header = new GradientHeaderPanel();
-            header.Dock = DockStyle.Top;
-            header.Height = 52;
-            Label lblTitle = new Label();
-            lblTitle.Text = "☁ Conta & Nuvem";
-            lblTitle.UseMnemonic = false;
-            lblTitle.Font = new Font("Segoe UI", 14f, FontStyle.Bold);
-            lblTitle.ForeColor = UiTheme.TextCyan;
-            lblTitle.BackColor = Color.Transparent;
-            lblTitle.Location = new Point(20, 12);
-            lblTitle.AutoSize = true;
-            header.Controls.Add(lblTitle);
-            Controls.Add(header);
+            UiTheme.AddDialogHeader(this, "☁ Conta & Nuvem");
 
             Label lblIntro = new Label();
             lblIntro.Text = "Guarde sua lista de clientes na nuvem (criptografada) e veja os computadores da mesma conta.";
@@ -81,11 +60,11 @@ namespace FenmeLia
             _lblAccount.TextAlign = ContentAlignment.MiddleLeft;
             Controls.Add(_lblAccount);
 
-            AddCaption("E-MAIL", 24, 162);
+            UiTheme.AddCaption(this, "E-MAIL", 24, 162);
             _txtEmail = AddInput(24, 182, 472);
             _txtEmail.Text = (_store.Config.CloudAccountUser ?? "").Trim();
 
-            AddCaption("SENHA (MÍNIMO 4 CARACTERES)", 24, 220);
+            UiTheme.AddCaption(this, "SENHA (MÍNIMO 4 CARACTERES)", 24, 220);
             _txtPassword = AddInput(24, 240, 472);
             _txtPassword.UseSystemPasswordChar = true;
 
@@ -133,17 +112,6 @@ namespace FenmeLia
             Controls.Add(_lblResult);
 
             AcceptButton = _btnLogin;
-        }
-
-        private void AddCaption(string text, int x, int y)
-        {
-            Label lbl = new Label();
-            lbl.Text = text;
-            lbl.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
-            lbl.ForeColor = UiTheme.TextSecondary;
-            lbl.Location = new Point(x, y);
-            lbl.AutoSize = true;
-            Controls.Add(lbl);
         }
 
         private TextBox AddInput(int x, int y, int width)

@@ -20,16 +20,7 @@ namespace FenmeLia
 
         private void InitializeUi(string name, string addressOrId)
         {
-            Text = "Senha Recusada";
-            ClientSize = new Size(420, 236);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            BackColor = UiTheme.BgDeep;
-            ForeColor = UiTheme.TextPrimary;
-            Font = new Font("Segoe UI", 9.5f, FontStyle.Regular);
+            UiTheme.ApplyDialogLook(this, "Senha Recusada", new Size(420, 236));
 
             Label lblTitle = new Label();
             lblTitle.Text = "Senha recusada";

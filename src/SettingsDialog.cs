@@ -41,34 +41,14 @@ namespace FenmeLia
         private void InitializeUi(string activityLog)
         {
             AppConfig cfg = _store.Config;
-            Text = "⚙ Configurações";
-            ClientSize = new Size(880, 522);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            BackColor = UiTheme.BgDeep;
-            ForeColor = UiTheme.TextPrimary;
-            Font = new Font("Segoe UI", 9.5f, FontStyle.Regular);
+            UiTheme.ApplyDialogLook(this, "⚙ Configurações", new Size(880, 522));
 
-            GradientHeaderPanel header = new GradientHeaderPanel();
-            header.Dock = DockStyle.Top;
-            header.Height = 52;
-            Label lblTitle = new Label();
-            lblTitle.Text = "⚙ Configurações";
-            lblTitle.Font = new Font("Segoe UI", 14f, FontStyle.Bold);
-            lblTitle.ForeColor = UiTheme.TextCyan;
-            lblTitle.BackColor = Color.Transparent;
-            lblTitle.Location = new Point(20, 12);
-            lblTitle.AutoSize = true;
-            header.Controls.Add(lblTitle);
-            Controls.Add(header);
+            UiTheme.AddDialogHeader(this, "⚙ Configurações");
 
             // Left column: the settings.
             const int lx = 24;
             int y = 68;
-            AddCaption("SENHA DE ACESSO", lx, y);
+            UiTheme.AddCaption(this, "SENHA DE ACESSO", lx, y);
             _txtAccessPassword = AddInput(cfg.AccessPassword, lx, y + 20, 290);
             _txtAccessPassword.Font = new Font("Consolas", 11f, FontStyle.Bold);
             GradientButton btnGenerate = new GradientButton("Gerar Nova", UiTheme.TealStart, UiTheme.TealEnd, 110, 26);
@@ -77,16 +57,16 @@ namespace FenmeLia
             Controls.Add(btnGenerate);
 
             y += 60;
-            AddCaption("SENHA FIXA (ACESSO NÃO SUPERVISIONADO)", lx, y);
+            UiTheme.AddCaption(this, "SENHA FIXA (ACESSO NÃO SUPERVISIONADO)", lx, y);
             _txtUnattendedPassword = AddInput(cfg.UnattendedPassword, lx, y + 20, 410);
             _txtUnattendedPassword.Font = new Font("Consolas", 11f, FontStyle.Bold);
 
             y += 60;
-            AddCaption("NOME DO TÉCNICO", lx, y);
+            UiTheme.AddCaption(this, "NOME DO TÉCNICO", lx, y);
             _txtTechnician = AddInput(cfg.TechnicianName, lx, y + 20, 410);
 
             y += 60;
-            AddCaption("SERVIDOR RELAY (ENDEREÇO)", lx, y);
+            UiTheme.AddCaption(this, "SERVIDOR RELAY (ENDEREÇO)", lx, y);
             _txtRelay = AddInput(cfg.RelayServerAddress, lx, y + 20, 410);
             Label lblRelayHint = new Label();
             lblRelayHint.Text = "Ex.: relay.exemplo.com:49550 ou wss://host — vazio = só rede local";
@@ -97,7 +77,7 @@ namespace FenmeLia
             Controls.Add(lblRelayHint);
 
             y += 76;
-            AddCaption("PASTA COMPARTILHADA", lx, y);
+            UiTheme.AddCaption(this, "PASTA COMPARTILHADA", lx, y);
             _txtSharedFolder = AddInput(cfg.SharedFolder, lx, y + 20, 290);
             GradientButton btnBrowse = new GradientButton("Procurar...", UiTheme.SlateStart, UiTheme.SlateEnd, 110, 26);
             btnBrowse.Location = new Point(lx + 300, y + 20);
@@ -110,7 +90,7 @@ namespace FenmeLia
 
             // Right column: this PC and the activity log.
             const int rx = 468;
-            AddCaption("ESTE COMPUTADOR", rx, 68);
+            UiTheme.AddCaption(this, "ESTE COMPUTADOR", rx, 68);
             Label lblIdentity = new Label();
             lblIdentity.Text = "ID " + _host.FormattedDeviceId + "\r\nIP " + _host.LocalIp + "  •  Porta " + _host.TcpPort;
             lblIdentity.Font = new Font("Consolas", 10f, FontStyle.Bold);
@@ -122,7 +102,7 @@ namespace FenmeLia
             lblIdentity.Padding = new Padding(6, 0, 0, 0);
             Controls.Add(lblIdentity);
 
-            AddCaption("REGISTRO DE ATIVIDADES", rx, 144);
+            UiTheme.AddCaption(this, "REGISTRO DE ATIVIDADES", rx, 144);
             _txtLog = new TextBox();
             _txtLog.Multiline = true;
             _txtLog.ReadOnly = true;
@@ -176,17 +156,6 @@ namespace FenmeLia
 
             AcceptButton = btnSave;
             CancelButton = btnCancel;
-        }
-
-        private void AddCaption(string text, int x, int y)
-        {
-            Label lbl = new Label();
-            lbl.Text = text;
-            lbl.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
-            lbl.ForeColor = UiTheme.TextSecondary;
-            lbl.Location = new Point(x, y);
-            lbl.AutoSize = true;
-            Controls.Add(lbl);
         }
 
         private TextBox AddInput(string text, int x, int y, int width)

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Windows.Forms;
 
 namespace FenmeLia
 {
@@ -26,5 +27,50 @@ namespace FenmeLia
         public static readonly Color SlateEnd = Color.FromArgb(51, 65, 85);
         public static readonly Color RoseStart = Color.FromArgb(244, 63, 94);
         public static readonly Color RoseEnd = Color.FromArgb(190, 18, 60);
+
+        /// <summary>The fixed, dark look every dialog shares.</summary>
+        public static void ApplyDialogLook(Form dialog, string title, Size clientSize)
+        {
+            dialog.Text = title;
+            dialog.ClientSize = clientSize;
+            dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+            dialog.MaximizeBox = false;
+            dialog.MinimizeBox = false;
+            dialog.ShowInTaskbar = false;
+            dialog.StartPosition = FormStartPosition.CenterParent;
+            dialog.BackColor = BgDeep;
+            dialog.ForeColor = TextPrimary;
+            dialog.Font = new Font("Segoe UI", 9.5f, FontStyle.Regular);
+        }
+
+        /// <summary>A gradient band with the dialog's title across its top.</summary>
+        public static void AddDialogHeader(Form dialog, string title)
+        {
+            GradientHeaderPanel header = new GradientHeaderPanel();
+            header.Dock = DockStyle.Top;
+            header.Height = 52;
+            Label lblTitle = new Label();
+            lblTitle.Text = title;
+            lblTitle.UseMnemonic = false;
+            lblTitle.Font = new Font("Segoe UI", 14f, FontStyle.Bold);
+            lblTitle.ForeColor = TextCyan;
+            lblTitle.BackColor = Color.Transparent;
+            lblTitle.Location = new Point(20, 12);
+            lblTitle.AutoSize = true;
+            header.Controls.Add(lblTitle);
+            dialog.Controls.Add(header);
+        }
+
+        /// <summary>A small bold caption above an input.</summary>
+        public static void AddCaption(Control parent, string text, int x, int y)
+        {
+            Label lbl = new Label();
+            lbl.Text = text;
+            lbl.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+            lbl.ForeColor = TextSecondary;
+            lbl.Location = new Point(x, y);
+            lbl.AutoSize = true;
+            parent.Controls.Add(lbl);
+        }
     }
 }
