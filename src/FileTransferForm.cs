@@ -40,8 +40,9 @@ namespace FenmeLia
 
             InitializeUi();
             BindEvents();
-            // Requested after BindEvents so the reply has a handler to reach.
-            _client.RequestFileList();
+            // Requested after BindEvents, once the window has its handle (Load), so the reply has a
+            // handler and a window to reach.
+            Load += delegate { _client.RequestFileList(); };
         }
 
         private void InitializeUi()

@@ -214,7 +214,11 @@ namespace FenmeLia
         private void HandleRelayStatus(bool ok, string text)
         {
             Action<bool, string> h = OnRelayStatusChanged;
-            if (h != null) h(ok, text);
+            if (h == null) return;
+            // Through the UI context like the host's other UI work, so a status raised before the
+            // window has its handle arrives once the message loop runs.
+            if (_uiContext != null) RunOnUi(delegate { h(ok, text); }, false, false);
+            else h(ok, text);
         }
 
         // Runs on the agent's own data-session thread.
@@ -873,8 +877,10 @@ namespace FenmeLia
             }
             RunOnUi(delegate
             {
+                // Not copied (false): under Mono a copy also hands the text to GTK's clipboard,
+                // which nothing in this process services, so every later clipboard read stalls.
                 if (string.IsNullOrEmpty(text)) Clipboard.Clear();
-                else Clipboard.SetDataObject(text, true);
+                else Clipboard.SetDataObject(text, false);
             }, false, true);
         }
 

@@ -42,9 +42,21 @@ namespace FenmeLia
             }
 
             // After a remote update the old process must be gone before this one takes the ports.
+            // Mono's WaitForExit returns at once for a process that is not this one's child, so the
+            // wait goes on until GetProcessById no longer finds it (it throws then), for at most 15 s.
             if (afterUpdatePid > 0)
             {
-                try { Process.GetProcessById(afterUpdatePid).WaitForExit(15000); } catch { }
+                Stopwatch waited = Stopwatch.StartNew();
+                try
+                {
+                    while (waited.ElapsedMilliseconds < 15000)
+                    {
+                        using (Process old = Process.GetProcessById(afterUpdatePid))
+                            if (old.WaitForExit(200)) break;
+                        Thread.Sleep(200);
+                    }
+                }
+                catch { }
             }
 
             bool createdNew;
@@ -56,8 +68,13 @@ namespace FenmeLia
                 {
                     try
                     {
+                        // Written beside it and moved into place, so the running instance never
+                        // reads it half-written.
                         Directory.CreateDirectory(Path.GetDirectoryName(PendingConnectFile));
-                        File.WriteAllText(PendingConnectFile, target, Encoding.UTF8);
+                        string temp = PendingConnectFile + ".tmp";
+                        File.WriteAllText(temp, target, Encoding.UTF8);
+                        File.Delete(PendingConnectFile);
+                        File.Move(temp, PendingConnectFile);
                     }
                     catch { }
                 }

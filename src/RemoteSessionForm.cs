@@ -740,7 +740,7 @@ namespace FenmeLia
                 Ui(delegate
                 {
                     _btnClipFile.Text = "Baixar copiado (" + name + ")";
-                    _btnClipFile.Width = TextRenderer.MeasureText(_btnClipFile.Text, _form.Font).Width + 18;
+                    _btnClipFile.Width = TextRenderer.MeasureText(_btnClipFile.Text, _btnClipFile.Font).Width + 18;
                     _btnClipFile.Enabled = !_disconnected;
                     SetStatus("Arquivo copiado no PC remoto: " + name + " (" + Protocol.FormatBytes(size) + ").");
                 });

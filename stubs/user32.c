@@ -1,13 +1,16 @@
 /* Stand-in for Windows' user32.dll on Linux (not the real library).
  * Mono loads it as libuser32.dll.so for [DllImport("user32.dll")].
  * Only the functions FenmeLia calls: input is injected through XTest on $DISPLAY,
- * the rest are plain stand-ins.
- * Build: gcc -shared -fPIC -O2 -o libuser32.dll.so stubs/user32.c -lX11 -lXtst */
+ * GetCursorInfo reads the shown cursor's name through XFixes (names come from the X cursor
+ * theme), the rest are plain stand-ins.
+ * Build: gcc -shared -fPIC -O2 -o libuser32.dll.so stubs/user32.c -lX11 -lXtst -lXfixes */
 #include <stdint.h>
+#include <string.h>
 #include <pthread.h>
 #include <X11/Xlib.h>
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
+#include <X11/extensions/Xfixes.h>
 
 #define MOUSEEVENTF_MOVE       0x0001
 #define MOUSEEVENTF_LEFTDOWN   0x0002
@@ -19,6 +22,12 @@
 #define MOUSEEVENTF_WHEEL      0x0800
 #define KEYEVENTF_KEYUP        0x0002
 #define IDC_ARROW              32512
+#define IDC_IBEAM              32513
+#define IDC_WAIT               32514
+#define IDC_CROSS              32515
+#define IDC_SIZEWE             32644
+#define IDC_SIZENS             32645
+#define IDC_HAND               32649
 
 typedef struct {
     int32_t cbSize;
@@ -200,6 +209,19 @@ void *LoadCursor(void *hInstance, int32_t lpCursorName)
     return (void *)(uintptr_t)lpCursorName;
 }
 
+/* The IDC_ id of an X cursor name; the arrow for any other. */
+static int32_t cursor_id(const char *name)
+{
+    static const struct { const char *name; int32_t id; } ids[] = {
+        { "xterm", IDC_IBEAM }, { "hand1", IDC_HAND }, { "hand2", IDC_HAND }, { "watch", IDC_WAIT },
+        { "crosshair", IDC_CROSS }, { "sb_h_double_arrow", IDC_SIZEWE }, { "sb_v_double_arrow", IDC_SIZENS },
+    };
+    for (size_t i = 0; name && i < sizeof ids / sizeof ids[0]; i++)
+        if (strcmp(name, ids[i].name) == 0)
+            return ids[i].id;
+    return IDC_ARROW;
+}
+
 int32_t GetCursorInfo(CURSORINFO *pci)
 {
     if (!pci)
@@ -216,6 +238,12 @@ int32_t GetCursorInfo(CURSORINFO *pci)
         if (XQueryPointer(d, RootWindow(d, 0), &root, &child, &rx, &ry, &wx, &wy, &mask)) {
             pci->x = rx;
             pci->y = ry;
+        }
+        int event_base, error_base;
+        XFixesCursorImage *image = XFixesQueryExtension(d, &event_base, &error_base) ? XFixesGetCursorImage(d) : NULL;
+        if (image) {
+            pci->hCursor = LoadCursor(0, cursor_id(image->name));
+            XFree(image);
         }
         pthread_mutex_unlock(&lock);
     }

@@ -141,6 +141,7 @@ namespace FenmeLia.Tests
                 client.OnSystemInfoReceived += delegate (string text) { info = text; };
 
                 client.SendChatMessage("Tec", "Bom dia");
+                Assert.True(TestEnv.WaitUntil(delegate { return host.ActiveSessionCount == 1; }));
                 host.SendChatMessage("Pode entrar");
                 client.SendPing();
                 client.SendRemoteAction("SYSINFO");
@@ -167,7 +168,7 @@ namespace FenmeLia.Tests
                 Assert.True(TestEnv.WaitUntil(delegate { return TestEnv.OnUi(delegate { return Clipboard.GetText(); }) == "do técnico"; }), "host clipboard: " + TestEnv.OnUi(delegate { return Clipboard.GetText(); }));
                 // The host's first clipboard poll of a session (once a second) only notes what is there.
                 Thread.Sleep(1500);
-                TestEnv.OnUi(delegate { Clipboard.SetText("do cliente"); });
+                TestEnv.OnUi(delegate { Clipboard.SetDataObject("do cliente", false); });
                 Assert.True(TestEnv.WaitUntil(delegate { lock (clips) return clips.Contains("do cliente"); }), "received: " + string.Join(";", clips));
                 lock (clips) Assert.DoesNotContain("do técnico", clips);
 

@@ -16,6 +16,8 @@ namespace FenmeLia.Tests
             MainForm form = TestEnv.OnUi(delegate { MainForm f = new MainForm(false, true, null, null); f.Show(); return f; });
             try
             {
+                Label badge = TestEnv.Field<Label>(form, "_lblServerStateBadge");
+                Assert.True(TestEnv.WaitUntil(delegate { return TestEnv.OnUi(delegate { return badge.Text; }) == "● Modo LAN (sem servidor Relay)"; }));
                 AppConfig saved = new ClientStore().Config;
                 RemoteClient client = new RemoteClient();
                 client.TechnicianName = "Ana";
@@ -74,6 +76,36 @@ namespace FenmeLia.Tests
                 {
                     Stop(first);
                 }
+            }
+        }
+
+        [Fact]
+        public void AfterAnUpdateTheNewInstanceWaitsForTheOldOneToLeaveAndThenRuns()
+        {
+            string configHome = TestEnv.UseNewSettingsFolder();
+            string lockPath = Path.Combine(configHome, "FenmeLia", "instance.lock");
+            Process old = Launch("--test-gui", configHome);
+            Process updated = null;
+            try
+            {
+                Assert.True(TestEnv.WaitUntil(delegate { return File.Exists(lockPath); }, 20000));
+                updated = Launch("--test-gui --after-update " + old.Id, configHome);
+                Assert.False(updated.WaitForExit(3000), "the updated instance left while the old one ran");
+                Stop(old);
+                Assert.True(TestEnv.WaitUntil(delegate
+                {
+                    using (FileStream f = new FileStream(lockPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                    {
+                        try { f.Lock(0, 1); f.Unlock(0, 1); return false; }
+                        catch (IOException) { return true; }
+                    }
+                }, 20000), "the updated instance never took the instance lock");
+                Assert.False(updated.HasExited);
+            }
+            finally
+            {
+                Stop(old);
+                if (updated != null) Stop(updated);
             }
         }
 

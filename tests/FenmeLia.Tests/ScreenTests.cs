@@ -71,6 +71,28 @@ namespace FenmeLia.Tests
                     return Math.Abs(p.X - target.X) <= 1 && Math.Abs(p.Y - target.Y) <= 1;
                 }), "pointer at " + Cursor.Position);
 
+                List<byte> shapes = new List<byte>();
+                client.OnCursorShapeReceived += delegate (byte shape) { lock (shapes) shapes.Add(shape); };
+                Form controls = TestEnv.OnUi(delegate
+                {
+                    Form f = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = screen };
+                    f.Controls.Add(new TextBox { Multiline = true, Bounds = new Rectangle(target.X - 50, screen.Height / 4 - 30, 100, 60) });
+                    f.Controls.Add(new Button { Cursor = Cursors.Hand, Bounds = new Rectangle(target.X - 50, target.Y - 30, 100, 60) });
+                    f.Show();
+                    return f;
+                });
+                try
+                {
+                    client.SendMouse(Protocol.MouseMove, 16384, 16384, 0);
+                    Assert.True(TestEnv.WaitUntil(delegate { lock (shapes) return shapes.Contains(1); }), "no I-beam over the text box");
+                    client.SendMouse(Protocol.MouseMove, 16384, 49152, 0);
+                    Assert.True(TestEnv.WaitUntil(delegate { lock (shapes) return shapes[shapes.Count - 1] == 2; }), "no hand over the button");
+                }
+                finally
+                {
+                    TestEnv.OnUi(delegate { controls.Close(); });
+                }
+
                 List<int> audio = new List<int>();
                 client.OnAudioFrameReceived += delegate (byte[] pcm) { lock (audio) audio.Add(pcm.Length); };
                 client.SendAudioControl(true);
