@@ -81,6 +81,7 @@ namespace FenmeLia
         private readonly object _relayLock = new object();
         private RelayHostAgent _relayAgent;
         private volatile string _accountEmail = "";
+        private volatile string _accountKey = "";
         private volatile string _technicianName = "";
         private readonly object _clipLock = new object();
         private bool _clipBaseline;
@@ -192,7 +193,7 @@ namespace FenmeLia
                 if (!_running) return;
                 if (addr.Length > 0)
                 {
-                    RelayHostAgent agent = new RelayHostAgent(DeviceId, addr, HandleRelaySession, _accountEmail, _technicianName);
+                    RelayHostAgent agent = new RelayHostAgent(DeviceId, addr, HandleRelaySession, _accountEmail, _technicianName, _accountKey);
                     agent.OnStatusChanged += HandleRelayStatus;
                     _relayAgent = agent;
                     return;
@@ -201,13 +202,14 @@ namespace FenmeLia
             HandleRelayStatus(false, "Modo LAN (sem servidor Relay)");
         }
 
-        public void UpdateRelayAccountMeta(string accountEmail, string technicianName)
+        public void UpdateRelayAccountMeta(string accountEmail, string technicianName, string accountKey)
         {
             _accountEmail = accountEmail ?? "";
+            _accountKey = accountKey ?? "";
             _technicianName = technicianName ?? "";
             lock (_relayLock)
             {
-                if (_relayAgent != null) _relayAgent.UpdateMeta(_accountEmail, _technicianName);
+                if (_relayAgent != null) _relayAgent.UpdateMeta(_accountEmail, _technicianName, _accountKey);
             }
         }
 

@@ -72,6 +72,7 @@ namespace FenmeLia
         private System.Windows.Forms.Timer _onlinePollTimer;
         private System.Windows.Forms.Timer _cloudSyncTimer;
         private HashSet<string> _onlineRelayIds = new HashSet<string>(StringComparer.Ordinal);
+        private readonly object _onlineLock = new object();
         private Dictionary<string, string> _onlineRelayVersions = new Dictionary<string, string>(StringComparer.Ordinal);
         /// <summary>
         /// Only one relay poll and one cloud sync can run at a time. These flags are checked and
@@ -109,7 +110,7 @@ namespace FenmeLia
             UpdateCloudAccountButton();
             UpdateClientsButtonCount();
             this.SyncAutoStartUi(StartupManager.IsRegistered());
-            _host.UpdateRelayAccountMeta(GetLoggedAccountEmail(), _store.Config.TechnicianName);
+            _host.UpdateRelayAccountMeta(GetLoggedAccountEmail(), _store.Config.TechnicianName, _store.Config.CloudAccountKey);
             _host.SetRelayServer(_store.Config.RelayServerAddress);
 
             AppendLog("Servidor iniciado. ID: " + _host.FormattedDeviceId + " | IP: " + _host.LocalIp + ":" + _host.TcpPort);
@@ -1166,7 +1167,7 @@ namespace FenmeLia
                     _host.Password = _store.Config.AccessPassword;
                     _host.UnattendedPassword = _store.Config.UnattendedPassword;
                     _host.SharedFolder = _store.Config.SharedFolder;
-                    _host.UpdateRelayAccountMeta(GetLoggedAccountEmail(), _store.Config.TechnicianName);
+                    _host.UpdateRelayAccountMeta(GetLoggedAccountEmail(), _store.Config.TechnicianName, _store.Config.CloudAccountKey);
                     RefreshHostIdentityUi();
                     AppendLog("Configurações atualizadas.");
 
@@ -1223,7 +1224,7 @@ namespace FenmeLia
                 dlg.OnClientsUpdated += delegate
                 {
                     if (IsDisposed) return;
-                    _host.UpdateRelayAccountMeta(GetLoggedAccountEmail(), _store.Config.TechnicianName);
+                    _host.UpdateRelayAccountMeta(GetLoggedAccountEmail(), _store.Config.TechnicianName, _store.Config.CloudAccountKey);
                     UpdateCloudAccountButton();
                     UpdateClientsButtonCount();
                     if (_clientsDialog != null && !_clientsDialog.IsDisposed)
@@ -1235,7 +1236,7 @@ namespace FenmeLia
                 dlg.ShowDialog(this);
                 // Refreshes again after the dialog closes, because login or logout can change
                 // config without raising OnClientsUpdated.
-                _host.UpdateRelayAccountMeta(GetLoggedAccountEmail(), _store.Config.TechnicianName);
+                _host.UpdateRelayAccountMeta(GetLoggedAccountEmail(), _store.Config.TechnicianName, _store.Config.CloudAccountKey);
                 UpdateCloudAccountButton();
                 UpdateClientsButtonCount();
                 if (_clientsDialog != null && !_clientsDialog.IsDisposed)
@@ -1392,7 +1393,7 @@ namespace FenmeLia
                 {
                     Dictionary<string, string> versions;
                     HashSet<string> online = RelayConnector.QueryOnlineIds(relay, ids, 2000, out versions);
-                    lock (_onlineRelayIds)
+                    lock (_onlineLock)
                     {
                         // The ID set and the version map are replaced together, never edited in
                         // place. A null version map becomes an empty one.
@@ -1437,7 +1438,7 @@ namespace FenmeLia
             {
                 return "LAN";
             }
-            lock (_onlineRelayIds)
+            lock (_onlineLock)
             {
                 if (!_onlineRelayIds.Contains(clean))
                 {

@@ -545,10 +545,10 @@ namespace FenmeLia
             string hostPart = input;
             int portPart = DefaultTcpPort;
             int colonIdx = input.LastIndexOf(':');
-            // The text is split only when a colon is not first, something follows it, and that
-            // text is a port from 1 to 65535. Otherwise the whole input is the host with the
-            // default port.
-            if (colonIdx > 0 && colonIdx < input.Length - 1)
+            // The text is split only when a colon is not first, something follows it, that text
+            // is a port from 1 to 65535, and the colon is the only one or follows a bracketed
+            // IPv6 address. Otherwise the whole input is the host with the default port.
+            if (colonIdx > 0 && colonIdx < input.Length - 1 && (input.IndexOf(':') == colonIdx || input[colonIdx - 1] == ']'))
             {
                 string portStr = input.Substring(colonIdx + 1);
                 int parsedPort;

@@ -30,18 +30,20 @@ namespace FenmeLia
         private readonly object _metaLock = new object();
         private string _accountEmail = "";
         private string _technicianName = "";
+        private string _accountKey = "";
 
         public RelayHostAgent(string deviceId, string relayAddress, Action<Stream, IDisposable, string> onDataSessionReady)
-            : this(deviceId, relayAddress, onDataSessionReady, "", "") { }
+            : this(deviceId, relayAddress, onDataSessionReady, "", "", "") { }
 
         public RelayHostAgent(string deviceId, string relayAddress, Action<Stream, IDisposable, string> onDataSessionReady,
-            string accountEmail, string technicianName)
+            string accountEmail, string technicianName, string accountKey)
         {
             _deviceId = deviceId;
             _relayAddress = (relayAddress ?? "").Trim();
             _onDataSessionReady = onDataSessionReady;
             _accountEmail = (accountEmail ?? "").Trim().ToLowerInvariant();
             _technicianName = Protocol.SanitizeMetaField(technicianName);
+            _accountKey = (accountKey ?? "").Trim();
             _running = true;
             _worker = new Thread(RunLoop);
             _worker.IsBackground = true;
@@ -49,23 +51,25 @@ namespace FenmeLia
             _worker.Start();
         }
 
-        /// <summary>Updates account/technician shown to other peers in account lists.</summary>
-        public void UpdateMeta(string accountEmail, string technicianName)
+        /// <summary>Updates account/technician shown to other peers in account lists; the relay takes the account only with its key.</summary>
+        public void UpdateMeta(string accountEmail, string technicianName, string accountKey)
         {
             string em = (accountEmail ?? "").Trim().ToLowerInvariant();
             string tech = Protocol.SanitizeMetaField(technicianName);
+            string key = (accountKey ?? "").Trim();
             Stream st;
             object wl;
             lock (_metaLock)
             {
                 _accountEmail = em;
                 _technicianName = tech;
+                _accountKey = key;
                 st = _activeControlStream;
                 wl = _activeControlWriteLock;
             }
             if (_connected && st != null && wl != null)
             {
-                try { RelayWire.WriteAsciiLine(st, wl, "UPDATE_META|" + em + "|" + tech); }
+                try { RelayWire.WriteAsciiLine(st, wl, "UPDATE_META|" + em + "|" + tech + "|" + key); }
                 catch { /* reconnect will resend */ }
             }
         }
@@ -91,9 +95,9 @@ namespace FenmeLia
                     stream.ReadTimeout = 10000;
                     object writeLock = new object();
 
-                    string acc, tech;
-                    lock (_metaLock) { acc = _accountEmail ?? ""; tech = _technicianName ?? ""; _activeControlStream = stream; _activeControlWriteLock = writeLock; }
-                    string reg = "REGISTER|" + _deviceId + "|" + Protocol.SanitizeMetaField(Environment.MachineName) + "|2.6.6|" + acc + "|" + tech;
+                    string acc, tech, key;
+                    lock (_metaLock) { acc = _accountEmail ?? ""; tech = _technicianName ?? ""; key = _accountKey; _activeControlStream = stream; _activeControlWriteLock = writeLock; }
+                    string reg = "REGISTER|" + _deviceId + "|" + Protocol.SanitizeMetaField(Environment.MachineName) + "|2.6.6|" + acc + "|" + tech + "|" + key;
                     RelayWire.WriteAsciiLine(stream, writeLock, reg);
                     string resp = RelayWire.ReadAsciiLine(stream, 256);
                     if (resp != "REGISTERED|OK")
@@ -128,6 +132,11 @@ namespace FenmeLia
                             SpawnDataSession(sid, host);
                         }
                     }
+                }
+                catch (InvalidOperationException ex) when (_running && !connBox.Value)
+                {
+                    // the relay refused the registration or answered something else: say why, then retry below
+                    RaiseStatus(false, ex.Message);
                 }
                 catch
                 {
@@ -480,10 +489,18 @@ namespace FenmeLia
             if (resp != null && resp.StartsWith("CLOUD_DATA|", StringComparison.Ordinal))
             {
                 string b64 = resp.Substring("CLOUD_DATA|".Length).Trim();
-                byte[] raw = Convert.FromBase64String(b64);
-                string encPayload = Encoding.UTF8.GetString(raw);
-                clientsJson = CryptoHelper.DecryptCloudJson(em, passHash, encPayload);
-                return true;
+                try
+                {
+                    byte[] raw = Convert.FromBase64String(b64);
+                    string encPayload = Encoding.UTF8.GetString(raw);
+                    clientsJson = CryptoHelper.DecryptCloudJson(em, passHash, encPayload);
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    error = "Dados da nuvem inválidos: " + ex.Message;
+                    return false;
+                }
             }
             error = ExtractCloudError(resp, "Falha na autenticação na nuvem");
             return false;
@@ -613,7 +630,7 @@ namespace FenmeLia
             if (string.IsNullOrEmpty(addr))
                 return false;
             int colon = addr.LastIndexOf(':');
-            if (colon > 0 && colon < addr.Length - 1)
+            if (colon > 0 && colon < addr.Length - 1 && (addr.IndexOf(':') == colon || addr[colon - 1] == ']'))
             {
                 int p;
                 if (int.TryParse(addr.Substring(colon + 1).Trim(), out p) && p > 0 && p <= 65535)

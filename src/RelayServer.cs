@@ -202,8 +202,9 @@ namespace FenmeLia
             string machine = parts.Length >= 3 ? Protocol.SanitizeMetaField(parts[2]) : "";
             string version = parts.Length >= 4 ? Protocol.SanitizeMetaField(parts[3]) : "";
             string accountEmail = parts.Length >= 5 ? parts[4].Trim().ToLowerInvariant() : "";
-            accountEmail = Protocol.IsValidEmail(accountEmail) ? accountEmail : "";
             string technician = parts.Length >= 6 ? Protocol.SanitizeMetaField(parts[5]) : "";
+            // The account is taken only with its key, so no host lists itself under another's account.
+            accountEmail = IsAccountKey(accountEmail, parts.Length >= 7 ? parts[6].Trim() : "") ? accountEmail : "";
 
             if (!Protocol.IsNineDigitId(id))
             {
@@ -215,13 +216,14 @@ namespace FenmeLia
             RegisteredHost old = null;
             lock (_hostsLock)
             {
-                if (_hosts.TryGetValue(id, out old)) _hosts.Remove(id);
-                _hosts[id] = newHost;
+                // An ID held by a host that is still online stays with it; a second registration is refused.
+                if (!_hosts.TryGetValue(id, out old) || !old.Alive) _hosts[id] = newHost;
             }
-            if (old != null)
+            if (old != null && old.Alive)
             {
-                old.Alive = false;
-                try { old.Transport.Dispose(); } catch { }
+                try { RelayWire.WriteAsciiLine(stream, newHost.WriteLock, "ERR|ID " + Protocol.FormatDeviceId(id) + " já está online no Relay."); } catch { }
+                try { transport.Dispose(); } catch { }
+                return;
             }
 
             try
@@ -243,9 +245,10 @@ namespace FenmeLia
                         string[] parts2 = msg.Split('|');
                         string acc = parts2.Length >= 2 ? parts2[1].Trim().ToLowerInvariant() : "";
                         string tech = parts2.Length >= 3 ? Protocol.SanitizeMetaField(parts2[2]) : "";
+                        bool accountOk = IsAccountKey(acc, parts2.Length >= 4 ? parts2[3].Trim() : "");
                         lock (_hostsLock)
                         {
-                            newHost.AccountEmail = Protocol.IsValidEmail(acc) ? acc : "";
+                            newHost.AccountEmail = accountOk ? acc : "";
                             newHost.TechnicianName = tech;
                         }
                     }
@@ -264,6 +267,16 @@ namespace FenmeLia
                 }
                 try { transport.Dispose(); } catch { }
                 Log("Host desconectado do Relay: " + Protocol.FormatDeviceId(id));
+            }
+        }
+
+        private bool IsAccountKey(string email, string key)
+        {
+            if (!Protocol.IsValidEmail(email)) return false;
+            lock (_cloudLock)
+            {
+                CloudAccountRecord rec;
+                return _cloudAccounts.TryGetValue(email, out rec) && string.Equals(rec.PasswordHash, key, StringComparison.Ordinal);
             }
         }
 

@@ -222,11 +222,14 @@ namespace FenmeLia
         private void ReaderLoop()
         {
             string closedReason = "Conexão encerrada.";
+            // This reader's own connection: after a Disconnect, a new Connect may already hold the fields.
+            IDisposable transport = _transport;
+            Stream stream = _stream;
             try
             {
                 while (_connected)
                 {
-                    Packet pkt = Protocol.ReadPacket(_stream);
+                    Packet pkt = Protocol.ReadPacket(stream);
                     if (pkt == null) break;
 
                     switch (pkt.Type)
@@ -332,10 +335,9 @@ namespace FenmeLia
             }
             finally
             {
-                bool wasConnected = _connected;
-                _connected = false;
-                CloseDownloadStream();
-                try { if (_transport != null) _transport.Dispose(); } catch { }
+                bool wasConnected = _connected && object.ReferenceEquals(_transport, transport);
+                if (wasConnected) { _connected = false; CloseDownloadStream(); }
+                try { if (transport != null) transport.Dispose(); } catch { }
                 if (wasConnected && OnDisconnected != null)
                     OnDisconnected(closedReason);
             }

@@ -47,6 +47,13 @@ namespace FenmeLia.Tests
                 Assert.False(RelayConnector.ConnectViaRelay(relayAddress, "987654321", 5000,
                     out tech, out techTransport, out host, out relayPort, out error));
                 Assert.Contains("offline", error);
+
+                // A second PC with the same ID doesn't take the ID from the host that holds it.
+                using (RelayHostAgent second = new RelayHostAgent("123456789", relayAddress, null))
+                {
+                    Assert.False(TestEnv.WaitUntil(delegate { return second.IsConnected; }, 1500));
+                    Assert.True(agent.IsConnected);
+                }
             }
         }
 
@@ -58,7 +65,6 @@ namespace FenmeLia.Tests
             string hash = Protocol.ComputeSha256Hex("minha-senha");
             string error, json;
             using (RelayServer relay = new RelayServer(port))
-            using (RelayHostAgent agent = new RelayHostAgent("555666777", relayAddress, null, "Ana@Exemplo.com", "Ana"))
             {
                 Assert.True(RelayConnector.CloudRegister(relayAddress, "ana@exemplo.com", hash, "[{\"Name\":\"A\"}]", out error), error);
                 Assert.False(RelayConnector.CloudRegister(relayAddress, "ana@exemplo.com", hash, "", out error));
@@ -71,11 +77,16 @@ namespace FenmeLia.Tests
                 Assert.False(RelayConnector.CloudLogin(relayAddress, "ana@exemplo.com", Protocol.ComputeSha256Hex("errada"), out json, out error));
                 Assert.Contains("Senha incorreta", error);
 
-                Assert.True(TestEnv.WaitUntil(delegate { return agent.IsConnected; }));
-                List<DiscoveredPeer> peers;
-                Assert.True(RelayConnector.QueryAccountPeers(relayAddress, "ana@exemplo.com", hash, "", out peers, out error), error);
-                Assert.Equal("555666777", Assert.Single(peers).DeviceId);
-                Assert.Equal("Ana", peers[0].TechnicianName);
+                // Only a host with the account's key is listed under it.
+                using (RelayHostAgent agent = new RelayHostAgent("555666777", relayAddress, null, "Ana@Exemplo.com", "Ana", hash))
+                using (RelayHostAgent other = new RelayHostAgent("555666778", relayAddress, null, "ana@exemplo.com", "Beto", Protocol.ComputeSha256Hex("errada")))
+                {
+                    Assert.True(TestEnv.WaitUntil(delegate { return agent.IsConnected && other.IsConnected; }));
+                    List<DiscoveredPeer> peers;
+                    Assert.True(RelayConnector.QueryAccountPeers(relayAddress, "ana@exemplo.com", hash, "", out peers, out error), error);
+                    Assert.Equal("555666777", Assert.Single(peers).DeviceId);
+                    Assert.Equal("Ana", peers[0].TechnicianName);
+                }
             }
         }
     }
