@@ -312,8 +312,13 @@ namespace FenmeLia
                 Packet auth = Protocol.ReadPacket(stream);
                 if (auth == null || auth.Type != MessageType.AuthReq) return;
 
-                // "senha|modo|técnico|ENC=AES256"
-                string[] parts = Encoding.UTF8.GetString(auth.Payload).Split('|');
+                // "senha|modo|técnico|ENC=AES256": the password may itself hold '|', so the three
+                // fields after it are counted from the end (the technician's name never holds one).
+                string[] all = Encoding.UTF8.GetString(auth.Payload).Split('|');
+                int cut = Math.Max(1, all.Length - 3);
+                string[] parts = new string[all.Length - cut + 1];
+                parts[0] = string.Join("|", all, 0, cut);
+                Array.Copy(all, cut, parts, 1, all.Length - cut);
                 string pass = parts[0];
                 string mode = parts.Length > 1 ? parts[1].Trim().ToUpperInvariant() : "SCREEN";
                 if (mode != "FILES") mode = "SCREEN";

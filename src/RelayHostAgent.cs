@@ -314,7 +314,7 @@ namespace FenmeLia
                 stream.ReadTimeout = Math.Max(800, timeoutMs);
                 object writeLock = new object();
                 RelayWire.WriteAsciiLine(stream, writeLock, "QUERY|" + string.Join(",", ids.ToArray()));
-                string line = RelayWire.ReadAsciiLine(stream, 4096);
+                string line = RelayWire.ReadAsciiLine(stream, 1024 * 1024);
                 if (line != null && line.StartsWith("ONLINE|", StringComparison.Ordinal))
                 {
                     string payload = line.Substring("ONLINE|".Length);

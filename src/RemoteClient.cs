@@ -374,13 +374,22 @@ namespace FenmeLia
 
             string safe = Protocol.SanitizeFileName(name);
             string folder = string.IsNullOrEmpty(_downloadFolder) ? AppConfig.GetDefaultSharedFolder() : _downloadFolder;
-            if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
 
             _downloadFileName = safe;
             _downloadFilePath = Path.Combine(folder, safe);
             _downloadExpectedSize = size;
             _downloadWritten = 0;
-            _downloadStream = new FileStream(_downloadFilePath, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024);
+            try
+            {
+                if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
+                _downloadStream = new FileStream(_downloadFilePath, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024);
+            }
+            catch (Exception ex)
+            {
+                // The file can't be written here: this download fails, the session goes on.
+                if (OnFileTransferCompleted != null) OnFileTransferCompleted(safe, ex.Message, false, false);
+                return;
+            }
             if (OnFileTransferProgress != null) OnFileTransferProgress(_downloadFileName, 0, _downloadExpectedSize, false);
         }
 
@@ -407,8 +416,11 @@ namespace FenmeLia
             }
 
             string path = _downloadFilePath;
+            bool opened = _downloadStream != null;
             CloseDownloadStream();
             bool ok = string.Equals(status, "OK", StringComparison.OrdinalIgnoreCase);
+            // A file that couldn't be created was reported as failed when it started.
+            if (ok && !opened) return;
             if (OnFileTransferCompleted != null)
                 OnFileTransferCompleted(name, ok ? (path ?? name) : status, false, ok);
         }

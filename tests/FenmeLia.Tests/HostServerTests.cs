@@ -29,12 +29,12 @@ namespace FenmeLia.Tests
         {
             using (HostServer host = StartHost("acesso1", TestEnv.NewTempDir()))
             {
-                host.UnattendedPassword = "fixa99";
+                host.UnattendedPassword = "fixa|99";
                 List<string> connected = new List<string>();
                 host.OnTechnicianConnected += delegate (string tech, string mode) { lock (connected) connected.Add(tech + "/" + mode); };
 
                 using (RemoteClient byAccess = Connect(host, "acesso1", "FILES"))
-                using (RemoteClient byUnattended = Connect(host, "fixa99", "FILES"))
+                using (RemoteClient byUnattended = Connect(host, "fixa|99", "FILES"))
                 {
                     Assert.True(byAccess.IsEncrypted);
                     Assert.Equal(Protocol.AppVersion, byAccess.RemoteVersion);
@@ -124,6 +124,13 @@ namespace FenmeLia.Tests
 
                 client.RequestFileDownload("nao-existe.txt", local);
                 Assert.True(TestEnv.WaitUntil(delegate { lock (done) return done.Contains("nao-existe.txt:down:False"); }));
+
+                // A download that can't be written where it goes fails alone; the session stays.
+                string taken = TestEnv.NewTempDir();
+                Directory.CreateDirectory(Path.Combine(taken, "relatorio.txt"));
+                client.RequestFileDownload("relatorio.txt", taken);
+                Assert.True(TestEnv.WaitUntil(delegate { lock (done) return done.Contains("relatorio.txt:down:False"); }));
+                Assert.True(client.IsConnected);
             }
         }
 
