@@ -314,18 +314,15 @@ namespace FenmeLia
 
                 // "senha|modo|técnico|ENC=AES256": the password may itself hold '|', so the three
                 // fields after it are counted from the end (the technician's name never holds one).
-                string[] all = Encoding.UTF8.GetString(auth.Payload).Split('|');
-                int cut = Math.Max(1, all.Length - 3);
-                string[] parts = new string[all.Length - cut + 1];
-                parts[0] = string.Join("|", all, 0, cut);
-                Array.Copy(all, cut, parts, 1, all.Length - cut);
-                string pass = parts[0];
-                string mode = parts.Length > 1 ? parts[1].Trim().ToUpperInvariant() : "SCREEN";
+                string[] parts = Encoding.UTF8.GetString(auth.Payload).Split('|');
+                int cut = Math.Max(1, parts.Length - 3);
+                string pass = string.Join("|", parts, 0, cut);
+                string mode = parts.Length > cut ? parts[cut].Trim().ToUpperInvariant() : "SCREEN";
                 if (mode != "FILES") mode = "SCREEN";
-                string tech = parts.Length > 2 ? parts[2].Trim() : "";
+                string tech = parts.Length > cut + 1 ? parts[cut + 1].Trim() : "";
                 if (tech.Length == 0) tech = "Técnico";
                 bool encrypt = false;
-                for (int i = 3; i < parts.Length; i++)
+                for (int i = cut + 2; i < parts.Length; i++)
                     if (string.Equals(parts[i].Trim(), "ENC=AES256", StringComparison.OrdinalIgnoreCase)) encrypt = true;
 
                 string access = Password ?? "";

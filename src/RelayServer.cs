@@ -213,13 +213,15 @@ namespace FenmeLia
             }
 
             RegisteredHost newHost = new RegisteredHost { DeviceId = id, MachineName = machine, Version = version, AccountEmail = accountEmail, TechnicianName = technician, Transport = transport, Stream = stream };
-            RegisteredHost old = null;
+            RegisteredHost old;
+            bool taken;
             lock (_hostsLock)
             {
                 // An ID held by a host that is still online stays with it; a second registration is refused.
-                if (!_hosts.TryGetValue(id, out old) || !old.Alive) _hosts[id] = newHost;
+                taken = _hosts.TryGetValue(id, out old) && old.Alive;
+                if (!taken) _hosts[id] = newHost;
             }
-            if (old != null && old.Alive)
+            if (taken)
             {
                 try { RelayWire.WriteAsciiLine(stream, newHost.WriteLock, "ERR|ID " + Protocol.FormatDeviceId(id) + " já está online no Relay."); } catch { }
                 try { transport.Dispose(); } catch { }
