@@ -457,7 +457,7 @@ namespace FenmeLia
 
         private void InitializeUi()
         {
-            Text = "FenmeLia v2.6.6 — Acesso Remoto 60 FPS";
+            Text = "FenmeLia v" + Protocol.AppVersion + " — Acesso Remoto 60 FPS";
             Icon = _appIcon;
             Size = new Size(940, 540);
             MinimumSize = new Size(860, 500);
@@ -481,7 +481,7 @@ namespace FenmeLia
             lblBrand.AutoSize = true;
 
             Label lblSub = new Label();
-            lblSub.Text = "v2.6.6 • 60 FPS";
+            lblSub.Text = "v" + Protocol.AppVersion + " • 60 FPS";
             lblSub.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
             lblSub.ForeColor = Color.FromArgb(167, 139, 250);
             lblSub.BackColor = Color.Transparent;

@@ -97,7 +97,7 @@ namespace FenmeLia
 
                     string acc, tech, key;
                     lock (_metaLock) { acc = _accountEmail ?? ""; tech = _technicianName ?? ""; key = _accountKey; _activeControlStream = stream; _activeControlWriteLock = writeLock; }
-                    string reg = "REGISTER|" + _deviceId + "|" + Protocol.SanitizeMetaField(Environment.MachineName) + "|2.6.6|" + acc + "|" + tech + "|" + key;
+                    string reg = "REGISTER|" + _deviceId + "|" + Protocol.SanitizeMetaField(Environment.MachineName) + "|" + Protocol.AppVersion + "|" + acc + "|" + tech + "|" + key;
                     RelayWire.WriteAsciiLine(stream, writeLock, reg);
                     string resp = RelayWire.ReadAsciiLine(stream, 256);
                     if (resp != "REGISTERED|OK")
@@ -225,7 +225,7 @@ namespace FenmeLia
             connectedStream = null;
             transport = null;
             relayHost = "";
-            relayPort = 49550;
+            relayPort = RelayServer.DefaultRelayPort;
             error = null;
 
             string tgt = Protocol.StripSeparators(targetDeviceId);
@@ -252,7 +252,7 @@ namespace FenmeLia
                     string resp = RelayWire.ReadAsciiLine(stream, 512);
                     if (resp == "SESSION_READY")
                     {
-                        stream.ReadTimeout = -1;
+                        stream.ReadTimeout = Timeout.Infinite;
                         connectedStream = stream;
                         transport = streamTransport;
                         return true;
@@ -578,7 +578,7 @@ namespace FenmeLia
             stream = null;
             transport = null;
             resolvedHost = "";
-            resolvedPort = 49550;
+            resolvedPort = RelayServer.DefaultRelayPort;
 
             string addr = (relayAddress ?? "").Trim();
             if (string.IsNullOrEmpty(addr))
@@ -625,7 +625,7 @@ namespace FenmeLia
         public static bool ParseRelayAddress(string address, out string host, out int port)
         {
             host = "";
-            port = 49550;
+            port = RelayServer.DefaultRelayPort;
             string addr = (address ?? "").Trim();
             if (string.IsNullOrEmpty(addr))
                 return false;

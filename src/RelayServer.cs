@@ -350,10 +350,10 @@ namespace FenmeLia
 
             try
             {
-                controllerStream.ReadTimeout = -1;
+                controllerStream.ReadTimeout = Timeout.Infinite;
                 object wl4 = new object();
                 RelayWire.WriteAsciiLine(controllerStream, wl4, "SESSION_READY");
-                ps.HostStream.ReadTimeout = -1;
+                ps.HostStream.ReadTimeout = Timeout.Infinite;
                 Log("Sessão Relay iniciada -> ID " + Protocol.FormatDeviceId(targetId));
                 StartBridge(controllerTransport, controllerStream, ps.HostTransport, ps.HostStream);
                 return true;

@@ -86,7 +86,7 @@ namespace FenmeLia
             IDisposable transport = null;   // TcpClient ou transporte do relay
             Stream stream = null;
             string ip = "";
-            int port = 49555;
+            int port = Protocol.DefaultTcpPort;
             bool loopback = false;
             string relayNote = null;
             string inputNonDigits = Protocol.StripSeparators((targetInput ?? "").Trim());
@@ -382,7 +382,7 @@ namespace FenmeLia
             try
             {
                 if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
-                _downloadStream = new FileStream(_downloadFilePath, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024);
+                _downloadStream = new FileStream(_downloadFilePath, FileMode.Create, FileAccess.Write, FileShare.None, Protocol.FileChunkSize);
             }
             catch (Exception ex)
             {
@@ -457,7 +457,7 @@ namespace FenmeLia
             lock (_inputLock)
             {
                 // 1 = movimento: só o mais recente é enviado
-                if (action == 1)
+                if (action == Protocol.MouseMove)
                     _latestMouseMovePayload = payload;
                 else
                     _inputQueue.Enqueue(new Packet(MessageType.Mouse, payload));
@@ -643,8 +643,8 @@ namespace FenmeLia
                     long sent = 0;
                     Protocol.SendText(_stream, _writeLock, MessageType.FileStart, name + "|" + size);
                     if (OnFileTransferProgress != null) OnFileTransferProgress(name, 0, size, true);
-                    byte[] buf = new byte[65536];
-                    using (var fs = new FileStream(localFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536))
+                    byte[] buf = new byte[Protocol.FileChunkSize];
+                    using (var fs = new FileStream(localFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, Protocol.FileChunkSize))
                     {
                         while (_connected)
                         {
