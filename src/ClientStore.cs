@@ -270,18 +270,18 @@ namespace FenmeLia
         }
 
         /// <summary>Fills missing values of a loaded config; true when something changed.</summary>
-        private static bool NormalizeConfig(AppConfig c)
+        private static bool NormalizeConfig(AppConfig config)
         {
             bool changed = false;
-            if (string.IsNullOrEmpty(c.AccessPassword)) { c.AccessPassword = AppConfig.GenerateRandomPassword(6); changed = true; }
-            if (string.IsNullOrEmpty(c.SharedFolder)) { c.SharedFolder = AppConfig.GetDefaultSharedFolder(); changed = true; }
-            if (c.PreferredTcpPort <= 0 || c.PreferredTcpPort > 65535) { c.PreferredTcpPort = Protocol.DefaultTcpPort; changed = true; }
-            if (c.UnattendedPassword == null) c.UnattendedPassword = "";
-            if (c.TechnicianName == null) c.TechnicianName = "";
-            if (c.RelayServerAddress == null) c.RelayServerAddress = "";
-            if (c.CloudAccountUser == null) c.CloudAccountUser = "";
-            if (c.CloudAccountKey == null) c.CloudAccountKey = "";
-            if (c.CloudLastSync == null) c.CloudLastSync = "";
+            if (string.IsNullOrEmpty(config.AccessPassword)) { config.AccessPassword = AppConfig.GenerateRandomPassword(6); changed = true; }
+            if (string.IsNullOrEmpty(config.SharedFolder)) { config.SharedFolder = AppConfig.GetDefaultSharedFolder(); changed = true; }
+            if (config.PreferredTcpPort <= 0 || config.PreferredTcpPort > 65535) { config.PreferredTcpPort = Protocol.DefaultTcpPort; changed = true; }
+            if (config.UnattendedPassword == null) config.UnattendedPassword = "";
+            if (config.TechnicianName == null) config.TechnicianName = "";
+            if (config.RelayServerAddress == null) config.RelayServerAddress = "";
+            if (config.CloudAccountUser == null) config.CloudAccountUser = "";
+            if (config.CloudAccountKey == null) config.CloudAccountKey = "";
+            if (config.CloudLastSync == null) config.CloudLastSync = "";
             return changed;
         }
     }

@@ -134,8 +134,8 @@ namespace FenmeLia
 
         private void UpdateAccountUi()
         {
-            bool logged = IsLoggedIn();
-            if (logged)
+            bool loggedIn = IsLoggedIn();
+            if (loggedIn)
             {
                 string lastSync = string.IsNullOrEmpty(_store.Config.CloudLastSync) ? "nunca" : _store.Config.CloudLastSync;
                 _lblAccount.Text = "● Conta conectada: " + _store.Config.CloudAccountUser + "\r\n   Última sincronização: " + lastSync;
@@ -146,8 +146,8 @@ namespace FenmeLia
                 _lblAccount.Text = "● Nenhuma conta conectada.\r\n   A lista de clientes fica só neste computador.";
                 _lblAccount.ForeColor = UiTheme.TextAmber;
             }
-            _btnSync.Enabled = logged;
-            _btnLogout.Enabled = logged;
+            _btnSync.Enabled = loggedIn;
+            _btnLogout.Enabled = loggedIn;
         }
 
         private void SetBusy(bool busy)
@@ -351,12 +351,12 @@ namespace FenmeLia
 
         private bool Logout(out string message)
         {
-            string old = (_store.Config.CloudAccountUser ?? "").Trim();
+            string previousUser = (_store.Config.CloudAccountUser ?? "").Trim();
             _store.Config.CloudAccountUser = "";
             _store.Config.CloudAccountKey = "";
             _store.Config.CloudLastSync = "";
             _store.SaveConfig();
-            message = string.IsNullOrEmpty(old) ? "Nenhuma conta estava conectada." : "Conta " + old + " desconectada deste computador.";
+            message = string.IsNullOrEmpty(previousUser) ? "Nenhuma conta estava conectada." : "Conta " + previousUser + " desconectada deste computador.";
             return true;
         }
     }

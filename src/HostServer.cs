@@ -655,10 +655,10 @@ namespace FenmeLia
                 if (w != b.Width || h != b.Height)
                 {
                     frame = new Bitmap(w, h, PixelFormat.Format32bppRgb);
-                    using (Graphics g2 = Graphics.FromImage(frame))
+                    using (Graphics g = Graphics.FromImage(frame))
                     {
-                        g2.InterpolationMode = InterpolationMode.Bilinear;
-                        g2.DrawImage(shot, 0, 0, w, h);
+                        g.InterpolationMode = InterpolationMode.Bilinear;
+                        g.DrawImage(shot, 0, 0, w, h);
                     }
                 }
                 try

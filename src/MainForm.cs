@@ -1080,8 +1080,8 @@ namespace FenmeLia
         {
             if (count > 0)
             {
-                string namePrefix = string.IsNullOrEmpty(techName) ? "Técnico" : techName;
-                _lblHostStatus.Text = "● Em atendimento ativo por: " + namePrefix + " (" + count + " sessão)";
+                string technician = string.IsNullOrEmpty(techName) ? "Técnico" : techName;
+                _lblHostStatus.Text = "● Em atendimento ativo por: " + technician + " (" + count + " sessão)";
                 _lblHostStatus.ForeColor = UiTheme.TextAmber;
                 _btnDisconnectVisitors.Enabled = true;
                 _btnDisconnectVisitors.Visible = true;
@@ -1092,8 +1092,8 @@ namespace FenmeLia
             else
             {
                 // The suffix appears only when an unattended password is set.
-                string typeMode = string.IsNullOrEmpty(_store.Config.UnattendedPassword) ? "" : "  •  Senha Fixa Ativa";
-                _lblHostStatus.Text = "● Pronto para receber acesso" + typeMode;
+                string unattendedSuffix = string.IsNullOrEmpty(_store.Config.UnattendedPassword) ? "" : "  •  Senha Fixa Ativa";
+                _lblHostStatus.Text = "● Pronto para receber acesso" + unattendedSuffix;
                 _lblHostStatus.ForeColor = UiTheme.TextGreen;
                 _btnDisconnectVisitors.Enabled = false;
                 _btnDisconnectVisitors.Visible = false;
@@ -1116,10 +1116,10 @@ namespace FenmeLia
             }
 
             // An empty sender falls back to the host's current technician name.
-            string techNameParam = string.IsNullOrEmpty(senderName) ? _host.ActiveTechnicianName : senderName;
+            string techName = string.IsNullOrEmpty(senderName) ? _host.ActiveTechnicianName : senderName;
             // The session is marked active on every call, including one made for an incoming
             // message.
-            _hostChatForm.SetSessionState(true, techNameParam);
+            _hostChatForm.SetSessionState(true, techName);
 
             if (isSessionStart)
             {
@@ -1474,7 +1474,7 @@ namespace FenmeLia
             string pass = _txtQuickPass.Text ?? "";
             // Pre-fills the edit dialog with the typed target and password and the "Clientes"
             // group. The name is left for the user to enter.
-            SavedClient tempNew = new SavedClient
+            SavedClient newClient = new SavedClient
             {
                 Name = "",
                 AddressOrId = target,
@@ -1482,7 +1482,7 @@ namespace FenmeLia
                 Group = "Clientes"
             };
 
-            using (ClientEditDialog editDialog = new ClientEditDialog(tempNew, true))
+            using (ClientEditDialog editDialog = new ClientEditDialog(newClient, true))
             {
                 if (editDialog.ShowDialog(this) == DialogResult.OK)
                 {
@@ -1570,13 +1570,13 @@ namespace FenmeLia
                                 SavedClient existing = _store.FindByTarget(cleanTarget);
                                 if (existing != null)
                                 {
-                                    using (PasswordUpdateDialog pUpdate = new PasswordUpdateDialog(existing.Name, existing.AddressOrId))
+                                    using (PasswordUpdateDialog passwordDialog = new PasswordUpdateDialog(existing.Name, existing.AddressOrId))
                                     {
-                                        if (pUpdate.ShowDialog(this) == DialogResult.OK && !string.IsNullOrEmpty(pUpdate.NewPassword))
+                                        if (passwordDialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrEmpty(passwordDialog.NewPassword))
                                         {
-                                            existing.Password = pUpdate.NewPassword;
+                                            existing.Password = passwordDialog.NewPassword;
                                             _store.AddOrUpdateClient(existing);
-                                            _txtQuickPass.Text = pUpdate.NewPassword;
+                                            _txtQuickPass.Text = passwordDialog.NewPassword;
                                             if (_clientsDialog != null && !_clientsDialog.IsDisposed)
                                             {
                                                 _clientsDialog.RefreshDirectory();
@@ -1587,7 +1587,7 @@ namespace FenmeLia
                                             AppendLog("Senha do cliente \"" + existing.Name + "\" atualizada. Reconectando...");
                                             AutoSyncCloudAsync(false);
                                             // Tenta reconectar dentro de um novo ciclo com a senha atualizada
-                                            StartConnection(cleanTarget, pUpdate.NewPassword, mode, displayName);
+                                            StartConnection(cleanTarget, passwordDialog.NewPassword, mode, displayName);
                                         }
                                     }
                                     // Returns whether or not the prompt was accepted, so no error
@@ -1609,19 +1609,19 @@ namespace FenmeLia
 
                         // An empty display name falls back to the name reported by the remote
                         // machine.
-                        string rem = string.IsNullOrEmpty(displayName) ? client.RemoteMachineName : displayName;
+                        string remoteName = string.IsNullOrEmpty(displayName) ? client.RemoteMachineName : displayName;
                         string viaLabel = client.ConnectedViaRelay ? " [via Nuvem]" : "";
-                        AppendLog("Conectado a " + rem + " (" + client.ResolvedIp + ":" + client.ResolvedPort + ")" + viaLabel);
+                        AppendLog("Conectado a " + remoteName + " (" + client.ResolvedIp + ":" + client.ResolvedPort + ")" + viaLabel);
 
                         // Only "FILES" opens file transfer. Every other mode opens a session tab.
                         if (mode == "FILES")
                         {
-                            FileTransferForm ftf = new FileTransferForm(client, true, _host.SharedFolder, rem);
-                            ftf.Show(this);
+                            FileTransferForm fileForm = new FileTransferForm(client, true, _host.SharedFolder, remoteName);
+                            fileForm.Show(this);
                         }
                         else
                         {
-                            RemoteSessionForm.OpenSessionTab(this, client, _host.SharedFolder, rem, techName, _store.Config);
+                            RemoteSessionForm.OpenSessionTab(this, client, _host.SharedFolder, remoteName, techName, _store.Config);
                         }
                     });
                 }

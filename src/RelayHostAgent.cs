@@ -280,8 +280,8 @@ namespace FenmeLia
         /// <summary>Returns the set of 9-digit IDs currently registered on the Relay.</summary>
         public static HashSet<string> QueryOnlineIds(string relayAddress, IEnumerable<string> deviceIds, int timeoutMs)
         {
-            Dictionary<string, string> _unused;
-            return QueryOnlineIds(relayAddress, deviceIds, timeoutMs, out _unused);
+            Dictionary<string, string> versions;
+            return QueryOnlineIds(relayAddress, deviceIds, timeoutMs, out versions);
         }
 
         /// <summary>Variant that also collects advertised app versions from the relay.</summary>
@@ -318,9 +318,9 @@ namespace FenmeLia
                 if (line != null && line.StartsWith("ONLINE|", StringComparison.Ordinal))
                 {
                     string payload = line.Substring("ONLINE|".Length);
-                    foreach (string id in payload.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string item in payload.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        string entry = id.Trim();
+                        string entry = item.Trim();
                         int sep = entry.IndexOf(':');
                         if (sep > 0)
                         {

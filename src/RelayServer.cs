@@ -244,10 +244,10 @@ namespace FenmeLia
                     }
                     else if (msg.StartsWith("UPDATE_META|", StringComparison.Ordinal))
                     {
-                        string[] parts2 = msg.Split('|');
-                        string acc = parts2.Length >= 2 ? parts2[1].Trim().ToLowerInvariant() : "";
-                        string tech = parts2.Length >= 3 ? Protocol.SanitizeMetaField(parts2[2]) : "";
-                        bool accountOk = IsAccountKey(acc, parts2.Length >= 4 ? parts2[3].Trim() : "");
+                        string[] metaParts = msg.Split('|');
+                        string acc = metaParts.Length >= 2 ? metaParts[1].Trim().ToLowerInvariant() : "";
+                        string tech = metaParts.Length >= 3 ? Protocol.SanitizeMetaField(metaParts[2]) : "";
+                        bool accountOk = IsAccountKey(acc, metaParts.Length >= 4 ? metaParts[3].Trim() : "");
                         lock (_hostsLock)
                         {
                             newHost.AccountEmail = accountOk ? acc : "";

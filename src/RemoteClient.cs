@@ -89,17 +89,17 @@ namespace FenmeLia
             int port = Protocol.DefaultTcpPort;
             bool loopback = false;
             string relayNote = null;
-            string inputNonDigits = Protocol.StripSeparators((targetInput ?? "").Trim());
+            string strippedTarget = Protocol.StripSeparators((targetInput ?? "").Trim());
 
             // 1º: se o input é um ID de 9 dígitos e há relay configurado, conecta pelo relay primeiro.
-            if (Protocol.IsNineDigitId(inputNonDigits) &&
+            if (Protocol.IsNineDigitId(strippedTarget) &&
                 !string.IsNullOrEmpty((RelayServerAddress ?? "").Trim()))
             {
                 Stream relayStream;
                 IDisposable relayTransport;
                 string relayIp;
                 int relayPort;
-                if (RelayConnector.ConnectViaRelay(RelayServerAddress, inputNonDigits, timeoutMs,
+                if (RelayConnector.ConnectViaRelay(RelayServerAddress, strippedTarget, timeoutMs,
                         out relayStream, out relayTransport, out relayIp, out relayPort, out relayNote))
                 {
                     stream = relayStream;
@@ -108,7 +108,7 @@ namespace FenmeLia
                     port = relayPort;
                     ConnectedViaRelay = true;
                     loopback = !string.IsNullOrEmpty(LocalDeviceId) &&
-                        string.Equals(inputNonDigits, Protocol.StripSeparators(LocalDeviceId), StringComparison.Ordinal);
+                        string.Equals(strippedTarget, Protocol.StripSeparators(LocalDeviceId), StringComparison.Ordinal);
                 }
             }
 
@@ -128,24 +128,24 @@ namespace FenmeLia
 
             if (stream == null)
             {
-                var tcp2 = new TcpClient();
+                var tcp = new TcpClient();
                 try
                 {
-                    tcp2.NoDelay = true;
-                    var ar = tcp2.BeginConnect(ip, port, null, null);
+                    tcp.NoDelay = true;
+                    var ar = tcp.BeginConnect(ip, port, null, null);
                     if (!ar.AsyncWaitHandle.WaitOne(Math.Max(1000, timeoutMs), false))
                     {
-                        try { tcp2.Close(); } catch { }
+                        try { tcp.Close(); } catch { }
                         error = "Tempo esgotado ao conectar em " + ip + ":" + port + ".";
                         return false;
                     }
-                    tcp2.EndConnect(ar);
-                    transport = tcp2;
-                    stream = tcp2.GetStream();
+                    tcp.EndConnect(ar);
+                    transport = tcp;
+                    stream = tcp.GetStream();
                 }
                 catch (Exception ex)
                 {
-                    try { tcp2.Close(); } catch { }
+                    try { tcp.Close(); } catch { }
                     error = "Erro ao conectar em " + ip + ":" + port + " — " + ex.Message;
                     return false;
                 }

@@ -280,7 +280,7 @@ namespace FenmeLia
 
             private ComboBox AddCombo(string label, int width)
             {
-                Label l = new Label
+                Label caption = new Label
                 {
                     Text = label,
                     AutoSize = true,
@@ -296,7 +296,7 @@ namespace FenmeLia
                     Width = width,
                     Margin = new Padding(3, 5, 6, 3)
                 };
-                _toolbar.Controls.Add(l);
+                _toolbar.Controls.Add(caption);
                 _toolbar.Controls.Add(cb);
                 return cb;
             }
@@ -471,8 +471,8 @@ namespace FenmeLia
 
             private void SendQualityPreset()
             {
-                int i = Math.Max(0, _cbQuality.SelectedIndex);
-                _client.SendQuality(Presets[i, 0], Presets[i, 1], Presets[i, 2]);
+                int preset = Math.Max(0, _cbQuality.SelectedIndex);
+                _client.SendQuality(Presets[preset, 0], Presets[preset, 1], Presets[preset, 2]);
             }
 
             private void SetStatus(string text)
@@ -481,7 +481,7 @@ namespace FenmeLia
             }
 
             // Runs an update on the UI thread unless the tab or the window is gone.
-            private void Ui(MethodInvoker action)
+            private void RunOnUiThread(MethodInvoker action)
             {
                 if (_closed || _form.IsDisposed) return;
                 try
@@ -548,7 +548,7 @@ namespace FenmeLia
 
             private void HandleCursorShape(byte shape)
             {
-                Ui(delegate
+                RunOnUiThread(delegate
                 {
                     Cursor c;
                     switch (shape)
@@ -582,9 +582,9 @@ namespace FenmeLia
             private void SendMouse(byte action, Point p, int wheel)
             {
                 if (_disconnected || _closed) return;
-                int nx, ny;
-                if (!MapPoint(p, out nx, out ny)) return;
-                _client.SendMouse(action, nx, ny, wheel);
+                int normX, normY;
+                if (!MapPoint(p, out normX, out normY)) return;
+                _client.SendMouse(action, normX, normY, wheel);
             }
 
             private void OnViewMouseMove(object sender, MouseEventArgs e)
@@ -720,7 +720,7 @@ namespace FenmeLia
 
             private void HandleChat(string sender, string text)
             {
-                Ui(delegate
+                RunOnUiThread(delegate
                 {
                     AppendChat(sender, text);
                     if (!_chatPanel.Visible) _chatPanel.Visible = true;
@@ -732,12 +732,12 @@ namespace FenmeLia
 
             private void HandleClipboard(string text)
             {
-                Ui(delegate { _form.SetLocalClipboard(text); });
+                RunOnUiThread(delegate { _form.SetLocalClipboard(text); });
             }
 
             private void HandleClipboardFileOffered(string name, long size)
             {
-                Ui(delegate
+                RunOnUiThread(delegate
                 {
                     _btnClipFile.Text = "Baixar copiado (" + name + ")";
                     _btnClipFile.Width = TextRenderer.MeasureText(_btnClipFile.Text, _btnClipFile.Font).Width + 18;
@@ -753,12 +753,12 @@ namespace FenmeLia
 
             private void HandlePingReply(long ms)
             {
-                Ui(delegate { _lblPing.Text = "Ping: " + ms + " ms"; });
+                RunOnUiThread(delegate { _lblPing.Text = "Ping: " + ms + " ms"; });
             }
 
             private void HandleSelfUpdateResult(bool ok, string message)
             {
-                Ui(delegate
+                RunOnUiThread(delegate
                 {
                     SetStatus((ok ? "Atualização: " : "Falha na atualização: ") + message);
                     MessageBox.Show(_form, message, ok ? "FenmeLia — Atualização Enviada" : "FenmeLia — Falha na Atualização",
@@ -768,7 +768,7 @@ namespace FenmeLia
 
             private void HandleSystemInfo(string info)
             {
-                Ui(delegate
+                RunOnUiThread(delegate
                 {
                     SetStatus("Informações do sistema recebidas.");
                     MessageBox.Show(_form, info, "Informações do Sistema — " + _title, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -777,7 +777,7 @@ namespace FenmeLia
 
             private void HandleTransferProgress(string fileName, long transferred, long total, bool isUpload)
             {
-                Ui(delegate
+                RunOnUiThread(delegate
                 {
                     int percent = total > 0 ? (int)Math.Min(100L, (transferred * 100L) / total) : 100;
                     SetStatus((isUpload ? "Enviando " : "Baixando ") + fileName + ": " + Protocol.FormatBytes(transferred) + " / " +
@@ -787,7 +787,7 @@ namespace FenmeLia
 
             private void HandleTransferCompleted(string fileName, string detail, bool isUpload, bool ok)
             {
-                Ui(delegate
+                RunOnUiThread(delegate
                 {
                     SetStatus(ok ? (isUpload ? "Enviado: " : "Baixado: ") + fileName + " -> " + detail : "Falha em " + fileName + ": " + detail);
                 });
@@ -795,7 +795,7 @@ namespace FenmeLia
 
             private void HandleDisconnected(string reason)
             {
-                Ui(delegate { MarkDisconnected(reason); });
+                RunOnUiThread(delegate { MarkDisconnected(reason); });
             }
 
             private void MarkDisconnected(string reason)

@@ -46,63 +46,63 @@ namespace FenmeLia
             UiTheme.AddDialogHeader(this, "⚙ Configurações");
 
             // Left column: the settings.
-            const int lx = 24;
+            const int leftColumnX = 24;
             int y = 68;
-            UiTheme.AddCaption(this, "SENHA DE ACESSO", lx, y);
-            _txtAccessPassword = AddInput(cfg.AccessPassword, lx, y + 20, 290);
+            UiTheme.AddCaption(this, "SENHA DE ACESSO", leftColumnX, y);
+            _txtAccessPassword = AddInput(cfg.AccessPassword, leftColumnX, y + 20, 290);
             _txtAccessPassword.Font = new Font("Consolas", 11f, FontStyle.Bold);
             GradientButton btnGenerate = new GradientButton("Gerar Nova", UiTheme.TealStart, UiTheme.TealEnd, 110, 26);
-            btnGenerate.Location = new Point(lx + 300, y + 20);
+            btnGenerate.Location = new Point(leftColumnX + 300, y + 20);
             btnGenerate.Click += delegate { _txtAccessPassword.Text = AppConfig.GenerateRandomPassword(6); };
             Controls.Add(btnGenerate);
 
             y += 60;
-            UiTheme.AddCaption(this, "SENHA FIXA (ACESSO NÃO SUPERVISIONADO)", lx, y);
-            _txtUnattendedPassword = AddInput(cfg.UnattendedPassword, lx, y + 20, 410);
+            UiTheme.AddCaption(this, "SENHA FIXA (ACESSO NÃO SUPERVISIONADO)", leftColumnX, y);
+            _txtUnattendedPassword = AddInput(cfg.UnattendedPassword, leftColumnX, y + 20, 410);
             _txtUnattendedPassword.Font = new Font("Consolas", 11f, FontStyle.Bold);
 
             y += 60;
-            UiTheme.AddCaption(this, "NOME DO TÉCNICO", lx, y);
-            _txtTechnician = AddInput(cfg.TechnicianName, lx, y + 20, 410);
+            UiTheme.AddCaption(this, "NOME DO TÉCNICO", leftColumnX, y);
+            _txtTechnician = AddInput(cfg.TechnicianName, leftColumnX, y + 20, 410);
 
             y += 60;
-            UiTheme.AddCaption(this, "SERVIDOR RELAY (ENDEREÇO)", lx, y);
-            _txtRelay = AddInput(cfg.RelayServerAddress, lx, y + 20, 410);
+            UiTheme.AddCaption(this, "SERVIDOR RELAY (ENDEREÇO)", leftColumnX, y);
+            _txtRelay = AddInput(cfg.RelayServerAddress, leftColumnX, y + 20, 410);
             Label lblRelayHint = new Label();
             lblRelayHint.Text = "Ex.: relay.exemplo.com:49550 ou wss://host — vazio = só rede local";
             lblRelayHint.Font = new Font("Segoe UI", 8f, FontStyle.Regular);
             lblRelayHint.ForeColor = UiTheme.TextSecondary;
-            lblRelayHint.Location = new Point(lx, y + 47);
+            lblRelayHint.Location = new Point(leftColumnX, y + 47);
             lblRelayHint.Size = new Size(420, 16);
             Controls.Add(lblRelayHint);
 
             y += 76;
-            UiTheme.AddCaption(this, "PASTA COMPARTILHADA", lx, y);
-            _txtSharedFolder = AddInput(cfg.SharedFolder, lx, y + 20, 290);
+            UiTheme.AddCaption(this, "PASTA COMPARTILHADA", leftColumnX, y);
+            _txtSharedFolder = AddInput(cfg.SharedFolder, leftColumnX, y + 20, 290);
             GradientButton btnBrowse = new GradientButton("Procurar...", UiTheme.SlateStart, UiTheme.SlateEnd, 110, 26);
-            btnBrowse.Location = new Point(lx + 300, y + 20);
+            btnBrowse.Location = new Point(leftColumnX + 300, y + 20);
             btnBrowse.Click += new EventHandler(OnBrowseFolderClick);
             Controls.Add(btnBrowse);
 
             y += 62;
-            _chkAutoStart = AddCheckBox("Iniciar com o Windows", StartupManager.IsRegistered(), lx, y);
-            _chkMinimizeToTray = AddCheckBox("Minimizar para a bandeja ao fechar", cfg.MinimizeToTrayOnClose, lx, y + 26);
+            _chkAutoStart = AddCheckBox("Iniciar com o Windows", StartupManager.IsRegistered(), leftColumnX, y);
+            _chkMinimizeToTray = AddCheckBox("Minimizar para a bandeja ao fechar", cfg.MinimizeToTrayOnClose, leftColumnX, y + 26);
 
             // Right column: this PC and the activity log.
-            const int rx = 468;
-            UiTheme.AddCaption(this, "ESTE COMPUTADOR", rx, 68);
+            const int rightColumnX = 468;
+            UiTheme.AddCaption(this, "ESTE COMPUTADOR", rightColumnX, 68);
             Label lblIdentity = new Label();
             lblIdentity.Text = "ID " + _host.FormattedDeviceId + "\r\nIP " + _host.LocalIp + "  •  Porta " + _host.TcpPort;
             lblIdentity.Font = new Font("Consolas", 10f, FontStyle.Bold);
             lblIdentity.ForeColor = UiTheme.TextCyan;
             lblIdentity.BackColor = UiTheme.BgInput;
-            lblIdentity.Location = new Point(rx, 88);
+            lblIdentity.Location = new Point(rightColumnX, 88);
             lblIdentity.Size = new Size(388, 44);
             lblIdentity.TextAlign = ContentAlignment.MiddleLeft;
             lblIdentity.Padding = new Padding(6, 0, 0, 0);
             Controls.Add(lblIdentity);
 
-            UiTheme.AddCaption(this, "REGISTRO DE ATIVIDADES", rx, 144);
+            UiTheme.AddCaption(this, "REGISTRO DE ATIVIDADES", rightColumnX, 144);
             _txtLog = new TextBox();
             _txtLog.Multiline = true;
             _txtLog.ReadOnly = true;
@@ -112,7 +112,7 @@ namespace FenmeLia
             _txtLog.ForeColor = UiTheme.TextPrimary;
             _txtLog.BorderStyle = BorderStyle.FixedSingle;
             _txtLog.Font = new Font("Consolas", 8.5f, FontStyle.Regular);
-            _txtLog.Location = new Point(rx, 164);
+            _txtLog.Location = new Point(rightColumnX, 164);
             _txtLog.Size = new Size(388, 276);
             _txtLog.Text = activityLog;
             _txtLog.SelectionStart = _txtLog.TextLength;
@@ -121,7 +121,7 @@ namespace FenmeLia
 
             // Bottom bar.
             GradientButton btnHide = new GradientButton("Ocultar na Bandeja", UiTheme.SlateStart, UiTheme.SlateEnd, 160, 36);
-            btnHide.Location = new Point(lx, 464);
+            btnHide.Location = new Point(leftColumnX, 464);
             btnHide.Click += delegate
             {
                 if (SaveAndClose())
@@ -133,7 +133,7 @@ namespace FenmeLia
 
             bool isAdmin = StartupManager.IsRunningAsAdmin();
             GradientButton btnElevate = new GradientButton(isAdmin ? "Administrador (Ativo)" : "Elevar para Administrador", UiTheme.AmberStart, UiTheme.AmberEnd, 210, 36);
-            btnElevate.Location = new Point(lx + 170, 464);
+            btnElevate.Location = new Point(leftColumnX + 170, 464);
             btnElevate.Enabled = !isAdmin;
             btnElevate.Click += delegate
             {

@@ -42,37 +42,37 @@ namespace FenmeLia
 
         public static WebSocketStream ConnectClient(string address, int timeoutMs, out string host, out int port)
         {
-            string a = (address ?? "").Trim();
+            string authority = (address ?? "").Trim();
             bool secure = true;
-            int schemeEnd = a.IndexOf("://", StringComparison.Ordinal);
+            int schemeEnd = authority.IndexOf("://", StringComparison.Ordinal);
             if (schemeEnd >= 0)
             {
-                string scheme = a.Substring(0, schemeEnd).ToLowerInvariant();
+                string scheme = authority.Substring(0, schemeEnd).ToLowerInvariant();
                 if (scheme == "ws" || scheme == "http") secure = false;
                 else if (scheme != "wss" && scheme != "https")
                     throw new IOException("Endereço WebSocket inválido: " + address);
-                a = a.Substring(schemeEnd + 3);
+                authority = authority.Substring(schemeEnd + 3);
             }
 
             string path = "/";
-            int slash = a.IndexOfAny(new[] { '/', '?' });
-            if (slash >= 0)
+            int pathStart = authority.IndexOfAny(new[] { '/', '?' });
+            if (pathStart >= 0)
             {
-                path = a.Substring(slash);
+                path = authority.Substring(pathStart);
                 if (path.StartsWith("?")) path = "/" + path;
-                a = a.Substring(0, slash);
+                authority = authority.Substring(0, pathStart);
             }
 
             port = secure ? 443 : 80;
-            host = a;
+            host = authority;
             bool explicitPort = false;
-            if (a.StartsWith("["))
+            if (authority.StartsWith("["))
             {
-                int close = a.IndexOf(']');
+                int close = authority.IndexOf(']');
                 if (close > 0)
                 {
-                    host = a.Substring(1, close - 1);
-                    string rest = a.Substring(close + 1);
+                    host = authority.Substring(1, close - 1);
+                    string rest = authority.Substring(close + 1);
                     int p;
                     if (rest.StartsWith(":") && int.TryParse(rest.Substring(1), out p) && p > 0 && p <= 65535)
                     {
@@ -83,11 +83,11 @@ namespace FenmeLia
             }
             else
             {
-                int colon = a.LastIndexOf(':');
+                int colon = authority.LastIndexOf(':');
                 int p;
-                if (colon > 0 && int.TryParse(a.Substring(colon + 1), out p) && p > 0 && p <= 65535)
+                if (colon > 0 && int.TryParse(authority.Substring(colon + 1), out p) && p > 0 && p <= 65535)
                 {
-                    host = a.Substring(0, colon);
+                    host = authority.Substring(0, colon);
                     port = p;
                     explicitPort = true;
                 }
