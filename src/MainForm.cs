@@ -151,7 +151,6 @@ namespace FenmeLia
             // Atalho direto de cliente ao abrir o FenmeLia
             if (!string.IsNullOrEmpty(initialConnectTarget))
             {
-                string targetCopy = initialConnectTarget;
                 // A one-shot timer delays the shortcut connect by 350 ms, until the constructor
                 // has returned and the message loop is running. The timer stops and disposes
                 // itself on its first tick, so the connect runs at most once.
@@ -163,7 +162,7 @@ namespace FenmeLia
                     launchTimer.Dispose();
                     if (!IsDisposed)
                     {
-                        ConnectByShortcutTarget(targetCopy);
+                        ConnectByShortcutTarget(initialConnectTarget);
                     }
                 };
                 launchTimer.Start();
@@ -335,12 +334,11 @@ namespace FenmeLia
                         // checked on timeouts, not only on signals.
                         if (!string.IsNullOrEmpty(connectTarget))
                         {
-                            string targetCopy = connectTarget;
                             BeginInvoke((MethodInvoker)(delegate
                             {
                                 if (!IsDisposed)
                                 {
-                                    ConnectByShortcutTarget(targetCopy);
+                                    ConnectByShortcutTarget(connectTarget);
                                 }
                             }));
                         }

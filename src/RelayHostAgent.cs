@@ -174,8 +174,7 @@ namespace FenmeLia
                     string h; int p;
                     if (!RelayWire.OpenRelayStream(_relayAddress, 5000, out s, out t, out h, out p))
                         return;
-                    object wl = new object();
-                    RelayWire.WriteAsciiLine(s, wl, "HOST_SESSION|" + sessionId);
+                    RelayWire.WriteAsciiLine(s, new object(), "HOST_SESSION|" + sessionId);
                     if (_onDataSessionReady != null)
                         _onDataSessionReady(s, t, "Relay:" + relayHost);
                     else

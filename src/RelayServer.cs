@@ -312,8 +312,7 @@ namespace FenmeLia
 
             if (host == null || !host.Alive)
             {
-                object wl = new object();
-                RelayWire.WriteAsciiLine(controllerStream, wl, "ERR|ID " + Protocol.FormatDeviceId(targetId) + " está offline no Relay.");
+                RelayWire.WriteAsciiLine(controllerStream, new object(), "ERR|ID " + Protocol.FormatDeviceId(targetId) + " está offline no Relay.");
                 return false;
             }
 
@@ -328,8 +327,7 @@ namespace FenmeLia
             catch
             {
                 lock (_pendingLock) { _pending.Remove(sessionId); }
-                object wl2 = new object();
-                try { RelayWire.WriteAsciiLine(controllerStream, wl2, "ERR|Host desconectado do Relay."); } catch { }
+                try { RelayWire.WriteAsciiLine(controllerStream, new object(), "ERR|Host desconectado do Relay."); } catch { }
                 return false;
             }
 
@@ -342,8 +340,7 @@ namespace FenmeLia
 
             if (!ok || ps.HostStream == null)
             {
-                object wl3 = new object();
-                try { RelayWire.WriteAsciiLine(controllerStream, wl3, "ERR|Tempo esgotado aguardando resposta do cliente no Relay."); } catch { }
+                try { RelayWire.WriteAsciiLine(controllerStream, new object(), "ERR|Tempo esgotado aguardando resposta do cliente no Relay."); } catch { }
                 if (ps.HostTransport != null) { try { ps.HostTransport.Dispose(); } catch { } }
                 return false;
             }
@@ -351,8 +348,7 @@ namespace FenmeLia
             try
             {
                 controllerStream.ReadTimeout = Timeout.Infinite;
-                object wl4 = new object();
-                RelayWire.WriteAsciiLine(controllerStream, wl4, "SESSION_READY");
+                RelayWire.WriteAsciiLine(controllerStream, new object(), "SESSION_READY");
                 ps.HostStream.ReadTimeout = Timeout.Infinite;
                 Log("Sessão Relay iniciada -> ID " + Protocol.FormatDeviceId(targetId));
                 StartBridge(controllerTransport, controllerStream, ps.HostTransport, ps.HostStream);
@@ -378,8 +374,7 @@ namespace FenmeLia
                     if (_hosts.TryGetValue(id, out h) && h.Alive) online.Add(string.IsNullOrEmpty(h.Version) ? id : id + ":" + h.Version);
                 }
             }
-            object wl = new object();
-            RelayWire.WriteAsciiLine(stream, wl, "ONLINE|" + string.Join(",", online.ToArray()));
+            RelayWire.WriteAsciiLine(stream, new object(), "ONLINE|" + string.Join(",", online.ToArray()));
         }
 
         private void HandleCloudRegister(Stream stream, string payload)

@@ -18,7 +18,7 @@ namespace FenmeLia
         private readonly object _uploadLock = new object();
         private readonly object _inputLock = new object();
         private readonly Queue<Packet> _inputQueue = new Queue<Packet>();
-        private readonly System.Threading.AutoResetEvent _inputWake = new System.Threading.AutoResetEvent(false);
+        private readonly AutoResetEvent _inputWake = new AutoResetEvent(false);
         private byte[] _latestMouseMovePayload;
         private Thread _readThread;
         private Thread _inputThread;
@@ -299,8 +299,7 @@ namespace FenmeLia
                             if (OnChatMessageReceived != null) OnChatMessageReceived(senderName, chatText);
                             break;
                         case MessageType.Clipboard:
-                            string cp = Encoding.UTF8.GetString(pkt.Payload);
-                            if (OnClipboardReceived != null) OnClipboardReceived(cp);
+                            if (OnClipboardReceived != null) OnClipboardReceived(Encoding.UTF8.GetString(pkt.Payload));
                             break;
                         case MessageType.Ping:
                             if (pkt.Payload.Length >= 8)   // reply com timestamp original (8 bytes)

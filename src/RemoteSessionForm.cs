@@ -690,9 +690,8 @@ namespace FenmeLia
                     return;
                 }
                 SetStatus("Enviando atualização (" + Protocol.FormatBytes(bytes.Length) + ")...");
-                RemoteClient c = _client;
                 // A large exe would block the window while it is written to the socket.
-                new System.Threading.Thread(delegate() { c.SendRemoteSelfUpdate(bytes); }) { IsBackground = true }.Start();
+                new System.Threading.Thread(delegate() { _client.SendRemoteSelfUpdate(bytes); }) { IsBackground = true }.Start();
             }
 
             // --- Chat --------------------------------------------------------
@@ -808,7 +807,7 @@ namespace FenmeLia
                 Page.Text = "✖ " + _title + " (desconectado)";
                 SetStatus("Desconectado: " + reason);
                 _lblPing.Text = "Ping: —";
-                // Only Disconnect (which now closes the tab) stays usable.
+                // Only Disconnect (which closes the tab) stays usable.
                 foreach (Control c in _toolbar.Controls)
                 {
                     if (c != _btnDisconnect) c.Enabled = false;
