@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Text;
 using System.Diagnostics;
-using System.Collections;
 
 namespace FenmeLia
 {
