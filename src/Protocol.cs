@@ -286,14 +286,13 @@ namespace FenmeLia
             // The hash is reduced modulo 899999000 and shifted by 100000000, giving
             // 100000000..999998999. Adding a suffix of at most 999 keeps the result within
             // 100000000..999999998, so it always has exactly nine digits and "D9" never pads.
-            int cleanId = 100000000 + (int)(hash % 899999000);
+            int baseId = 100000000 + (int)(hash % 899999000);
             int suffix = tcpPort - DefaultTcpPort;
             // Ports 49555..50554 map to suffixes 0..999; for example, port 49560 gives 5. Any
             // other port falls back to abs(port) % 1000, which can equal the suffix of an in-range
             // port.
             if (suffix < 0 || suffix > 999) suffix = Math.Abs(tcpPort) % 1000;
-            int finalNumericId = cleanId + suffix;
-            return finalNumericId.ToString("D9");
+            return (baseId + suffix).ToString("D9");
         }
 
         /// <summary>
@@ -645,7 +644,6 @@ namespace FenmeLia
                             }
                         }
                     }
-                    catch (System.Net.Sockets.SocketException) { }
                     catch { }
                 }
             }
@@ -736,7 +734,6 @@ namespace FenmeLia
                                 };
                             }
                         }
-                        catch (System.Net.Sockets.SocketException) { }
                         catch { }
                     }
                 }
