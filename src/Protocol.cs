@@ -521,6 +521,32 @@ namespace FenmeLia
         }
 
         /// <summary>
+        /// Splits trimmed "host[:port]" input. The text is split only when a colon is not first,
+        /// something follows it, that text is a port from 1 to 65535, and the colon is the only one
+        /// or follows a bracketed IPv6 address. Otherwise the whole input is the host with the
+        /// default port. Brackets are removed so "[::1]:5000" yields host "::1".
+        /// </summary>
+        public static string SplitHostPort(string input, int defaultPort, out int port)
+        {
+            string host = input;
+            port = defaultPort;
+            int colonIdx = input.LastIndexOf(':');
+            if (colonIdx > 0 && colonIdx < input.Length - 1 && (input.IndexOf(':') == colonIdx || input[colonIdx - 1] == ']'))
+            {
+                string portStr = input.Substring(colonIdx + 1);
+                int parsedPort;
+                if (int.TryParse(portStr, out parsedPort) && parsedPort > 0 && parsedPort <= 65535)
+                {
+                    host = input.Substring(0, colonIdx).Trim();
+                    port = parsedPort;
+                }
+            }
+            if (host.StartsWith("[") && host.EndsWith("]"))
+                host = host.Substring(1, host.Length - 2);
+            return host;
+        }
+
+        /// <summary>
         /// A nine-digit ID, ignoring separators, is looked up on the LAN. Anything else is taken as
         /// host[:port] and accepted without contacting the network.
         /// </summary>
@@ -541,25 +567,8 @@ namespace FenmeLia
             {
                 return DiscoverById(stripped, timeoutMs, out resolvedIp, out resolvedPort, out isLoopback, out error);
             }
-            string hostPart = input;
-            int portPart = DefaultTcpPort;
-            int colonIdx = input.LastIndexOf(':');
-            // The text is split only when a colon is not first, something follows it, that text
-            // is a port from 1 to 65535, and the colon is the only one or follows a bracketed
-            // IPv6 address. Otherwise the whole input is the host with the default port.
-            if (colonIdx > 0 && colonIdx < input.Length - 1 && (input.IndexOf(':') == colonIdx || input[colonIdx - 1] == ']'))
-            {
-                string portStr = input.Substring(colonIdx + 1);
-                int parsedPort;
-                if (int.TryParse(portStr, out parsedPort) && parsedPort > 0 && parsedPort <= 65535)
-                {
-                    hostPart = input.Substring(0, colonIdx).Trim();
-                    portPart = parsedPort;
-                }
-            }
-            // Brackets are removed so "[::1]:5000" yields host "::1".
-            if (hostPart.StartsWith("[") && hostPart.EndsWith("]"))
-                hostPart = hostPart.Substring(1, hostPart.Length - 2);
+            int portPart;
+            string hostPart = SplitHostPort(input, DefaultTcpPort, out portPart);
             if (string.IsNullOrEmpty(hostPart))
             {
                 error = "Endereço IP ou host inválido.";

@@ -628,26 +628,7 @@ namespace FenmeLia
             string addr = (address ?? "").Trim();
             if (string.IsNullOrEmpty(addr))
                 return false;
-            int colon = addr.LastIndexOf(':');
-            if (colon > 0 && colon < addr.Length - 1 && (addr.IndexOf(':') == colon || addr[colon - 1] == ']'))
-            {
-                int p;
-                if (int.TryParse(addr.Substring(colon + 1).Trim(), out p) && p > 0 && p <= 65535)
-                {
-                    host = addr.Substring(0, colon).Trim();
-                    port = p;
-                }
-                else
-                {
-                    host = addr;
-                }
-            }
-            else
-            {
-                host = addr;
-            }
-            if (host.StartsWith("[") && host.EndsWith("]"))
-                host = host.Substring(1, host.Length - 2);
+            host = Protocol.SplitHostPort(addr, RelayServer.DefaultRelayPort, out port);
             return !string.IsNullOrEmpty(host);
         }
 
