@@ -527,20 +527,16 @@ namespace FenmeLia
                 }
                 return;
             }
-            lock (_cloudLock)
+            if (!IsAccountKey(email, pw))
             {
-                CloudAccountRecord rec;
-                if (!_cloudAccounts.TryGetValue(email, out rec) || !string.Equals(rec.PasswordHash, pw, StringComparison.Ordinal))
+                try
                 {
-                    try
-                    {
-                        RelayWire.WriteAsciiLine(stream, new object(), "ERR|Conta nao autenticada.");
-                    }
-                    catch
-                    {
-                    }
-                    return;
+                    RelayWire.WriteAsciiLine(stream, new object(), "ERR|Conta nao autenticada.");
                 }
+                catch
+                {
+                }
+                return;
             }
             List<string> peers = new List<string>();
             lock (_hostsLock)
